@@ -8,7 +8,6 @@ using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using System.Reflection;
-using StatusCode = Microsoft.Crm.Sdk.Messages.StatusCode;
 using Microsoft.Crm.Sdk.Messages;
 
 #endregion

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Donaubauer.Licensing;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Metadata;
@@ -115,7 +114,7 @@ namespace CrmToOnlineExecutable
                 Tools.Configuration.SetDemoMode(ReceivingCrm.OrganizationService);
                 // With no licence the method returns early. The finally block still calls
                 // FinishWrite and raises the execution-ended event.
-                if (Tools.Configuration.Licence == Config.LizenzTyp.Keine)
+                if (Tools.Configuration.Licence == Config.LizenzTyp.None)
                 {
                     _logError("No Licence was found, aborting");
                     Tools.TracelogWrite("No Licence was found", EntryType.Error, Tracing.Configuration);

@@ -7,7 +7,6 @@ using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Query;
 using Microsoft.Xrm.Sdk.Discovery;
-using Torvarix.Licensing;
 
 namespace CrmToOnlineExecutable
 {

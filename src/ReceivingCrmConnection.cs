@@ -1229,7 +1229,7 @@ namespace CrmToOnlineExecutable
 
             //Remove Excluded Fields
             Tools.TracelogWrite("Removing excluded fields", Tracing.Data);
-            var excludedAttributes = Tools.GetExcludedProperties(sourceEntity.LogicalName);
+            IEnumerable<string> excludedAttributes = Tools.GetExcludedProperties(sourceEntity.LogicalName);
             excludedAttributes =
                 excludedAttributes.Concat(Tools.NotUpdateableAttributes.ContainsKey(sourceEntity.LogicalName) ? Tools.NotUpdateableAttributes[sourceEntity.LogicalName] : new string[0]);
             excludedAttributes.Where(sourceEntity.Contains).ToList().ForEach(s => sourceEntity.Attributes.Remove(s));

@@ -10,7 +10,6 @@ using System.ServiceModel.Description;
 using System.Text;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using Donaubauer.Licensing;
 using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Sdk.Client;
@@ -18,7 +17,6 @@ using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using Action = System.Action;
-using CrmToOnlineExecutable.Migrate.PrePostProcessing;
 using File = System.IO.File;
 
 namespace CrmToOnlineExecutable
