@@ -669,6 +669,10 @@ namespace CrmToOnlineExecutable
                                 }
                                 // Cancel is only checked after each record is handled, so the
                                 // record in progress is still queued first.
+                                while (Pause && !Cancel)
+                                {
+                                    System.Threading.Thread.Sleep(500);
+                                }
                                 if (Cancel)
                                 {
                                     _logInformation("Prozess wird abgebrochen");

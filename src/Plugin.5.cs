@@ -399,6 +399,10 @@ namespace CrmToOnlineExecutable
 					}
 					// Cancellation is only checked after a whole partition has been queued, not
 					// per record.
+					while (Pause && !Cancel)
+					{
+						System.Threading.Thread.Sleep(500);
+					}
 					if (Cancel)
 					{
 						_logInformation("Prozess wird abgebrochen");

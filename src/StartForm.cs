@@ -557,6 +557,23 @@ namespace CrmToOnlineExecutable
 
         public void Cancel()
         {
+            if (_plugin != null)
+            {
+                _plugin.Cancel = true;
+            }
+        }
+
+        private void buttonCancel_Click(object sender, EventArgs e)
+        {
+            Cancel();
+        }
+
+        private void buttonPause_Click(object sender, EventArgs e)
+        {
+            if (_plugin != null)
+            {
+                _plugin.Pause = !_plugin.Pause;
+            }
         }
 
         public delegate void CancelThread();
@@ -1213,6 +1230,7 @@ namespace CrmToOnlineExecutable
             resources.ApplyResources(this.buttonPause, "buttonPause");
             this.buttonPause.Name = "buttonPause";
             this.buttonPause.UseVisualStyleBackColor = true;
+            this.buttonPause.Click += new EventHandler(this.buttonPause_Click);
             // 
             // ComboBoxStoppingPoint
             // 
@@ -1237,6 +1255,7 @@ namespace CrmToOnlineExecutable
             resources.ApplyResources(this.buttonCancel, "buttonCancel");
             this.buttonCancel.Name = "buttonCancel";
             this.buttonCancel.UseVisualStyleBackColor = true;
+            this.buttonCancel.Click += new EventHandler(this.buttonCancel_Click);
             // 
             // RemoveCascade
             // 
