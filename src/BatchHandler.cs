@@ -225,7 +225,11 @@ namespace CrmToOnlineExecutable
 							{
 								foreach (OrganizationRequest request in requestWithResults.Requests)
 								{
-									Entity tmpEntity = (Entity)request.Parameters["Target"];
+									// Requests without an Entity target (e.g. SetStateRequest) are skipped.
+									if (!(request.Parameters.Contains("Target") && request.Parameters["Target"] is Entity tmpEntity))
+									{
+										continue;
+									}
 									Guid tmpEntityId = tmpEntity.Id;
 									//Entity id is single. Change record by removing field 'messageid'. Then update.
 									if (tmpId == tmpEntityId)

@@ -740,7 +740,7 @@ namespace CrmToOnlineExecutable
                     return;
                 }
                 using(FileStream stream = File.Create(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) +  "\\Log" +
-                               $@".\{entryType} - {DateTime.Now:yyyyMMddHHmmss}.txt"))
+                               $@"\{entryType} - {DateTime.Now:yyyyMMddHHmmss}.txt"))
                 {
                     byte[] info = Encoding.UTF8.GetBytes(_writeStringLog.ToString());
                     stream.Write(info, 0, info.Length);

@@ -207,6 +207,7 @@ namespace CrmToOnlineExecutable
 							// switches the impersonation.
 							batchHandler.Finish();
 						}
+						ReceivingCrm.Original();
 						// Skips the generic path below, so these three entity types get none of
 						// the per-entity attribute cleanup and no SetStateRequest.
 						continue;
@@ -363,9 +364,10 @@ namespace CrmToOnlineExecutable
 						try
 						{
 
-							// The SetStateRequest is built before the update but added after it,
-							// so the target receives the field update first and the state change
-							// second, in the same batch.
+							// The SetStateRequest takes the state before the update strips it, and
+							// the record's id after the update has mapped it; it is added after the
+							// update, so the target receives the field update first and the state
+							// change second, in the same batch.
 							SetStateRequest setStateRequest = null;
 
 							if (ReceivingCrm.IsInValidState(sourceEntity))
@@ -376,6 +378,7 @@ namespace CrmToOnlineExecutable
 							batchHandler.Add(ReceivingCrm.UpdateRecord(FilterEntityReference(sourceEntity)));
 							if (setStateRequest != null)
 							{
+								setStateRequest.EntityMoniker = sourceEntity.ToEntityReference();
 								batchHandler.Add(setStateRequest);
 							}
 							if (isModifiedEntity)

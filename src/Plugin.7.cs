@@ -73,7 +73,7 @@ namespace CrmToOnlineExecutable
                     // The steps must exist before any close request is batched, because they act
                     // on the creates and updates sent below. Phase 10 and phase 20 run in that
                     // order on the same update message.
-                    _plugInSteps.CreateStep("Torvarix.CrmToOnline.Close.Plugin.CreateClose20", close.Close, 20, "Create", close.ParameterName);
+                    _plugInSteps.CreateStep($"Torvarix.CrmToOnline.Close.Plugin.Create{close.ParameterName.Replace("Resolution", "Close")}20", close.Close, 20, "Create", close.ParameterName);
                     _plugInSteps.CreateStep("Torvarix.CrmToOnline.Plugin.UpdatePhase10", null, 10, "Update", PlugInStepCollection.ConfigurationString);
                     _plugInSteps.CreateStep("Torvarix.CrmToOnline.Plugin.UpdatePhase20", null, 20, "Update", $"{close.KeyEntity}, {close.Close}");
 
@@ -430,20 +430,10 @@ namespace CrmToOnlineExecutable
                                 Id = targetResolution.Id,
                                 ["modifiedon"] = resolution["modifiedon"],
                             };
-                            var modifiedByReference = resolution.GetAttributeValue<Sm.EntityReference>("modifiedby");
-
-                            // Mapped ids replace the source modifier. An unmapped system user is
-                            // left out so that the target keeps its own value, while other types
-                            // such as a team are copied as they stand. A missing modifiedby throws
-                            // here.
-                            if (Tools.EntityMapping.ContainsKey(modifiedByReference.Id))
-                            {
-                                updateModifiedInformation["modifiedby"] = Tools.EntityMapping[modifiedByReference.Id];
-                            }
-                            else if (modifiedByReference.LogicalName != "systemuser")
-                            {
-                                updateModifiedInformation["modifiedby"] = modifiedByReference;
-                            }
+                            // The source modifier is handed over as it stands: TouchModifiedFields
+                            // replaces a mapped id, leaves out an unmapped system user so that the
+                            // target keeps its own value, and copies other types such as a team.
+                            updateModifiedInformation["modifiedby"] = resolution.GetAttributeValue<Sm.EntityReference>("modifiedby");
 
                             batcher.Add(ReceivingCrm.TouchModifiedFields(new ChangeInformation(updateModifiedInformation, new string[] { "modifiedon", "modifiedby" }), "owneridtype", null));
                             tracker.CurrentOnData++;

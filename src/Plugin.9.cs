@@ -85,9 +85,9 @@ namespace CrmToOnlineExecutable
                 // through the target service that these steps observe. AllStepCleanUp in the
                 // finally block removes them again.
                 _plugInSteps = new PlugInStepCollection(ReceivingCrm, Tools, false);
-                _plugInSteps.CreateStep("Donaubauer.CrmToOnline.Plugin.UpdatePhase10", "email", 10, "Update",
+                _plugInSteps.CreateStep("Torvarix.CrmToOnline.Plugin.UpdatePhase10", "email", 10, "Update",
                     PlugInStepCollection.ConfigurationString);
-                _plugInSteps.CreateStep("Donaubauer.CrmToOnline.Plugin.UpdatePhase20", "email", 20, "Update", "email");
+                _plugInSteps.CreateStep("Torvarix.CrmToOnline.Plugin.UpdatePhase20", "email", 20, "Update", "email");
 
                 SourceCrm.Tools = Tools;
                 _logInformation("Creating attachements");

@@ -858,7 +858,7 @@ namespace CrmToOnlineExecutable
             {
                 Conditions =
                 {
-                    new ConditionExpression("teamid", ConditionOperator.NotIn , teamrefs.Select(r => r.Id.ToString()).ToArray()){ EntityName = "teamroles" },
+                    new ConditionExpression("teamid", ConditionOperator.Null){ EntityName = "teamroles" },
                     new ConditionExpression("teamid", ConditionOperator.In , teamrefs.Select(r => r.Id.ToString()).ToArray())
                 }
             };
@@ -1010,7 +1010,7 @@ namespace CrmToOnlineExecutable
                 {
                     Tools.TracelogWrite("Connection Entity contains team & securityrole", Tracing.Data);
                     var t = new EntityReference("team", (Guid)e["teamid"]);
-                    var ro = new EntityReference("securityrole", (Guid)e["roleid"]);
+                    var ro = new EntityReference("role", (Guid)e["roleid"]);
                     Tools.TracelogWrite("Disassociating a team and a role", Tracing.ServerCalls);
                     OrganizationService.Disassociate(t.LogicalName, t.Id, new Relationship("teamroles_association"), new EntityReferenceCollection { ro });
                     Tools.TracelogWrite("Team & Role were disassociated", Tracing.ServerCalls);

@@ -96,9 +96,6 @@ namespace CrmToOnlineExecutable
                 hash = (hash + Reference2?.LogicalName.GetHashCode() ?? 0) * 179;
                 hash = (hash + Reference1?.Id.GetHashCode() ?? 0) * 179;
                 hash = (hash + Reference2?.Id.GetHashCode() ?? 0) * 179;
-                // ExtendedAttributes feeds into the hash but not into Equals, so two equal
-                // instances can have different hashes when their dictionaries differ.
-                hash = (hash + ExtendedAttributes?.GetHashCode() ?? 0) * 179;
                 return hash;
             }
         }

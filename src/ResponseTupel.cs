@@ -17,13 +17,12 @@ namespace CrmToOnlineExecutable {
             TimeStamp = DateTime.Now;
             RequestName = request.RequestName;
             // Identifies the item in this order: the first Entity parameter, then the first
-            // EntityReference parameter, then the first Guid parameter labelled "NotGiven". A
-            // request with none of these throws a NullReferenceException when it unboxes the
-            // missing Guid.
+            // EntityReference parameter, then the first Guid parameter (an empty Guid when there
+            // is none) labelled "NotGiven".
             ItemReference = (request.Parameters.FirstOrDefault(p => p.Value is Entity).Value as Entity)?.ToEntityReference() ??
                             request.Parameters.FirstOrDefault(p => p.Value is EntityReference).Value as EntityReference ??
                             new EntityReference("NotGiven",
-                                (Guid)request.Parameters.FirstOrDefault(p => p.Value is Guid).Value);
+                                request.Parameters.Values.OfType<Guid>().FirstOrDefault());
             Response = response.Response;
             Fault = response.Fault;
         }

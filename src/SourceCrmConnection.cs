@@ -144,14 +144,13 @@ namespace CrmToOnlineExecutable
 
                 Tools.TracelogWrite($"Getting AllAttributes of Entity {logicalName} - User: " + user, Tracing.ServerCalls);
                 QueryExpression query = Tools.CreateFetchForAllAttributes(GetEntityMetadata(logicalName), idList);
-                // CallerId stays set to the last user after the loop, so later calls on this proxy
-                // keep impersonating that user.
                 OrganizationProxy.CallerId = systemUser.Id;
                 EntityCollection collection = OrganizationProxy.RetrieveMultiple(query);
                 // A linear scan per record, so this is quadratic in the total count, but it keeps
                 // the collection free of duplicate Ids.
                 returnCollection.Entities.AddRange(collection.Entities.Where(e => returnCollection.Entities.All(re => re.Id != e.Id)));
             }
+            Original();
             Tools.TracelogWrite("Retrieve was successfull", Tracing.ServerCalls);
             Tools.TracelogWrite($"Returning {returnCollection.Entities.Count} Records", Tracing.FunctionCalls);
             return returnCollection;

@@ -193,16 +193,16 @@ namespace CrmToOnlineExecutable
 
             if (Configuration.CacheTrace)
             {
-                _traceBuilder.AppendLine(entryTypeStr);
-
-                // In cache mode the buffer is flushed to disk only after it grows past about one
-                // million characters. Anything still buffered below that size is written only by
-                // FinishWrite.
-                if (_traceBuilder.Length > 1000000)
+                // The lock covers the append as well as the flush, since both connections trace
+                // from parallel tasks into the shared builder.
+                lock (this)
                 {
-                    // The lock covers only the file flush, not the AppendLine above. Concurrent
-                    // callers can therefore interleave their appends into the shared builder.
-                    lock (this)
+                    _traceBuilder.AppendLine(entryTypeStr);
+
+                    // In cache mode the buffer is flushed to disk only after it grows past about
+                    // one million characters. Anything still buffered below that size is written
+                    // only by FinishWrite.
+                    if (_traceBuilder.Length > 1000000)
                     {
                         // Rolls over to a new timestamped file once the current one passes 100 MiB
                         // (104857600 bytes). A null writer also lands here, so the first flush
@@ -496,9 +496,8 @@ namespace CrmToOnlineExecutable
             // Create a file to write to. 
             using (StreamWriter sw = File.AppendText(file))
             {
-                // The name is quoted, but the reader splits on every comma. A row whose name
-                // contains a comma yields more than two fields and is dropped by
-                // ReadChangedWorkflows.
+                // The name is quoted; ReadChangedWorkflows splits at the first comma only, so a
+                // name may contain commas.
                 sw.Write(workflows.Entities.Aggregate(new StringBuilder(), (sb, e) => { return sb.AppendLine(string.Format("{0},\"{1}\"", e.Id, e["name"])); }));
             }
             TracelogWrite("WriteWorkflows ended", Tracing.FunctionCalls);
@@ -521,7 +520,7 @@ namespace CrmToOnlineExecutable
             }
             TracelogWrite("Reading in Filestream", Tracing.FileAccess);
             var entityReferences = File.ReadAllLines(file, Encoding.UTF8)
-                .Where(s => s.Split(',').Length == 2)
+                .Where(s => s.Split(new[] { ',' }, 2).Length == 2)
                 .Select(s => new EntityReference("workflow", new Guid(s.Split(',')[0])))
                 .ToList();
             TracelogWrite("ReadChangedWorkflows ended", Tracing.FunctionCalls);
