@@ -77,6 +77,25 @@ namespace CrmToOnlineExecutable.Tests
             }
         }
 
+        [Theory]
+        [InlineData("buttonStart")]
+        [InlineData("CreateAttachments")]
+        [InlineData("UpdateUser")]
+        public void JobWithNothingListeningEndsInTheConnectionErrorAndGivesTheControlsBack(string button)
+        {
+            using (var form = ShowStartForm())
+            {
+                Find<TextBox>(form, "OldAddress").Text = "http://localhost:1";
+                Find<TextBox>(form, "NewAddress").Text = "http://localhost:1";
+                var start = Find<Button>(form, "buttonStart");
+                Find<Button>(form, button).PerformClick();
+                Assert.False(start.Enabled);
+
+                RunUntil(() => start.Enabled);
+                Assert.Contains("localhost:1", Find<TextBox>(form, "ErrorBox").Text);
+            }
+        }
+
         [Fact]
         public void LanguageButtonSwitchesToGermanAndBackAndSavesTheLanguage()
         {

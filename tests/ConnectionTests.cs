@@ -1,0 +1,69 @@
+using System;
+using System.IO;
+using System.Linq;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Metadata;
+using Microsoft.Xrm.Sdk.Query;
+using Xunit;
+
+namespace CrmToOnlineExecutable.Tests
+{
+    public class ConnectionTests : IDisposable
+    {
+        private readonly Guid _role = Guid.NewGuid(), _team = Guid.NewGuid(), _businessUnit = Guid.NewGuid();
+
+        public void Dispose() => File.Delete(StartFormTests.ConfigXml);
+
+        private EntityCollection Answer(QueryBase query)
+        {
+            switch (((QueryExpression)query).EntityName)
+            {
+                case "role": return new EntityCollection { Entities = { new Entity("role", _role) { ["businessunitid"] = new EntityReference("businessunit", _businessUnit) } } };
+                case "teamroles": return new EntityCollection { Entities = { new Entity("teamroles") { ["teamid"] = _team, ["roleid"] = _role } } };
+                case "team": return new EntityCollection { Entities = { new Entity("team", _team) { ["businessunitid"] = new EntityReference("businessunit", _businessUnit) } } };
+                default: return new EntityCollection();
+            }
+        }
+
+        [Fact]
+        public void TeamsGetTheRoleOfTheirBusinessUnitWhenTheyLackItAndLoseItAgain()
+        {
+            var target = FakeProxy.Create(Meta.Entity("team"));
+            target.Query = Answer;
+            var connection = new ReceivingCrmConnection(target, Meta.NewTools());
+
+            connection.SetTeamRoles(new[] { new EntityReference("team", _team) });
+            var lacking = target.Calls.OfType<QueryExpression>().Single(q => q.EntityName == "team").Criteria.Conditions.Single(c => c.EntityName == "teamroles");
+            Assert.Equal(("teamid", ConditionOperator.Null), (lacking.AttributeName, lacking.Operator));
+            var given = target.Calls.OfType<EntityReferenceCollection>().Single().Single();
+
+            connection.RemoveTeamRoles(new[] { new EntityReference("team", _team) });
+            var removed = target.Calls.OfType<EntityReferenceCollection>().Last().Single();
+
+            Assert.Equal(("role", _role), (given.LogicalName, given.Id));
+            Assert.Equal(("role", _role), (removed.LogicalName, removed.Id));
+        }
+
+        [Fact]
+        public void UserLevelRecordsAreReadAsEachUserThenAsTheCallerAgain()
+        {
+            Guid alice = Guid.NewGuid(), bob = Guid.NewGuid(), view = Guid.NewGuid();
+            var source = FakeProxy.Create(Meta.Entity("systemuser"), Meta.Entity("userquery").Set("PrimaryIdAttribute", "userqueryid"));
+            var callers = new System.Collections.Generic.List<Guid>();
+            source.Query = q =>
+            {
+                callers.Add(source.CallerId);
+                return ((QueryExpression)q).EntityName == "systemuser"
+                    ? new EntityCollection { Entities = { new Entity("systemuser", alice) { ["lastname"] = "A" }, new Entity("systemuser", bob) { ["lastname"] = "B" } } }
+                    : new EntityCollection { Entities = { new Entity("userquery", view) } };
+            };
+            var connection = new SourceCrmConnection(source, Meta.NewTools());
+
+            var views = connection.GetUserLevelEntityWithAllAttributes("userquery", new[] { view }, null);
+
+            Assert.Equal(new[] { Guid.Empty, alice, bob }, callers);
+            Assert.Equal(view, views.Entities.Single().Id);
+            Assert.Equal(Guid.Empty, source.CallerId);
+        }
+    }
+}
