@@ -81,13 +81,5 @@ namespace CrmToOnlineExecutable
         {
             return T.Select(s => s.Trim(new[] { '\r', '\n', ' ', '\t' }));
         }
-
-        /// <summary>
-        /// The record's statuscode, or null when it has none.
-        /// </summary>
-        public static Microsoft.Xrm.Sdk.OptionSetValue EntityStatus(this Microsoft.Xrm.Sdk.Entity entity)
-        {
-            return entity.GetAttributeValue<Microsoft.Xrm.Sdk.OptionSetValue>("statuscode");
-        }
     }
 }

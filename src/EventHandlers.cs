@@ -19,6 +19,7 @@ namespace CrmToOnlineExecutable
         {
             // True when any request in the batch faulted, even if other requests succeeded.
             HasFault = response.IsFaulted;
+            SentBatchSize = request.Requests.Count;
             // Pairs each response with the request at its RequestIndex. A request whose index
             // appears in no response gets no tuple, so Responses can be shorter than the sent
             // batch.

@@ -144,6 +144,15 @@ namespace CrmToOnlineExecutable
                     RaiseExecutionEndedEvent();
                     return;
                 }
+
+                if (!SystemCheck(ReceivingCrm, ReceivingCrmConnection.AdminRoleTemplateGuid))
+                {
+                    Tools.TracelogWrite("System check of target failed", Tracing.All);
+                    _logError("System check of target failed");
+
+                    RaiseExecutionEndedEvent();
+                    return;
+                }
                 _moveProgressbar(20, 0);
 
                 _logInformation("Checking UserMapping completed");
@@ -332,6 +341,8 @@ namespace CrmToOnlineExecutable
                 _logInformation("Clean up finished");
                 Tools.TracelogWrite("Clean up finished", Tracing.All);
                 #endregion
+
+                GrantAllAccess();
                 #region Update Roles
                 if (Tools.Entities.Contains("role"))
                 {

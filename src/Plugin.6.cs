@@ -303,6 +303,42 @@ namespace CrmToOnlineExecutable
             _logInformation("======== Granting Access to User ========");
             var progress = new ProgressTracker(_changeProgressbarLabel, _moveProgressbar, _readCreateCounter, _readUpdateCounter);
             var batchHandler = new BatchHandler(ReceivingCrm.OrganizationService, Tools);
+            batchHandler.BatchSentEvent += HandleBatcher;
+            progress.TotalOnEntity = 1;
+            progress.CurrentOnEntity = 1;
+            progress.EntityDescription = "Granting access";
+
+            _logInformation("Retrieving shares from source & target system");
+            var taskSource = Task.Factory.StartNew(() => SourceCrm.GetPrinicpalObjectAccess());
+            var taskTarget = Task.Factory.StartNew(() => ReceivingCrm.GetPrinicpalObjectAccess());
+            Task.WaitAll(taskSource, taskTarget);
+
+            Tools.TracelogWrite("Modifying source shares with Entitymapping", Tracing.Data);
+            // Object and principal are swapped for their target counterparts. An id that is not
+            // in EntityMapping keeps its source value.
+            foreach (var share in taskSource.Result.Entities)
+            {
+                foreach (var attribute in new[] { "objectid", "principalid" })
+                {
+                    if (Tools.EntityMapping.ContainsKey(share.GetAttributeValue<Guid>(attribute)))
+                        share[attribute] = Tools.EntityMapping[share.GetAttributeValue<Guid>(attribute)].Id;
+                }
+            }
+
+            // Only shares that are missing in target are granted.
+            var grants = taskSource.Result.Entities.Except(taskTarget.Result.Entities, new PrincipalAccessComparer()).ToList();
+            Tools.TracelogWrite($"{grants.Count} shares need to be granted", Tracing.Data);
+            progress.TotalOnData = grants.Count;
+            foreach (var grant in grants)
+            {
+                batchHandler.Add(ReceivingCrm.GrantAccess(grant));
+                progress.CurrentOnData++;
+                progress.DataDescription = $"Granting access {progress.CurrentOnData} / {progress.TotalOnData}";
+            }
+
+            progress.RefreshDataView();
+            batchHandler.Finish();
+            _logInformation("Access was granted");
             Tools.TracelogWrite("GrantAllAccess ended", Tracing.FunctionCalls);
         }
     }

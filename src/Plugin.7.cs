@@ -263,10 +263,7 @@ namespace CrmToOnlineExecutable
 
                                     case "quote":
                                         var stateMetadataTargetQuote = (MD.StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
-                                        // Unlike the other branches, the quote state is taken from
-                                        // the source close's own status, not from the parent's
-                                        // saved status.
-                                        var attributeStateQuote = ((MD.StatusOptionMetadata)stateMetadataTargetQuote?.OptionSet.Options.FirstOrDefault((MD.OptionMetadata o) => o.Value == sourceEntity.EntityStatus()?.Value))?.State;
+                                        var attributeStateQuote = ((MD.StatusOptionMetadata)stateMetadataTargetQuote?.OptionSet.Options.FirstOrDefault((MD.OptionMetadata o) => o.Value == keyEntity.Status.Value))?.State;
 
                                         int targetEndStateQuote = (attributeStateQuote == null) ? 0 : (int)attributeStateQuote;
 

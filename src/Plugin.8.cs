@@ -372,6 +372,7 @@ namespace CrmToOnlineExecutable
 
             _logInformation("Removing Cascade finished");
             Tools.TracelogWrite("RemoveCascade ended", Tracing.FunctionCalls);
+            Tools.FinishWrite();
             RaiseExecutionEndedEvent();
         }
 
@@ -479,6 +480,7 @@ namespace CrmToOnlineExecutable
             {
                 _logError("Could not read Configuration: " + ex.Message);
                 Tools.TracelogWrite(string.Format("Configuration was not read: {0}", ex.Message + Environment.NewLine + ex.StackTrace), EntryType.Error, Tracing.FileAccess);
+                Tools.FinishWrite();
                 RaiseExecutionEndedEvent();
                 return;
             }
@@ -532,6 +534,7 @@ namespace CrmToOnlineExecutable
             // The saved configuration is removed only after all batches have been sent.
             Tools.DeleteCascadeConfiguration();
             Tools.TracelogWrite("ReturnCascade ended", Tracing.FunctionCalls);
+            Tools.FinishWrite();
             RaiseExecutionEndedEvent();
         }
 

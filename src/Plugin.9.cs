@@ -226,7 +226,7 @@ namespace CrmToOnlineExecutable
                 _logInformation("Configuration loaded");
 
                 Tools = new Tools(config);
-                Tools.TracelogWrite("CreateAttachments started", Tracing.FunctionCalls);
+                Tools.TracelogWrite("UpdateUser started", Tracing.FunctionCalls);
 
                 if (_oldServiceLogin.IsEmpty)
                 {

@@ -17,7 +17,7 @@ namespace CrmToOnlineExecutable
         /// Compared against roletemplateid in GetAdminRole, so it matches the role in every
         /// business unit that was created from this template, not a single role record.
         /// </summary>
-        private static readonly Guid AdminRoleTemplateGuid = new Guid("627090ff-40a3-4053-8790-584edc5be201");
+        public static readonly Guid AdminRoleTemplateGuid = new Guid("627090ff-40a3-4053-8790-584edc5be201");
         /// <summary>
         /// One fixed role id used in three ways: GetCrmToOnlineRoles matches it as roleid or as
         /// parentrootroleid, while ExtendPrivileges and RemovePrivileges change privileges on this
@@ -498,9 +498,8 @@ namespace CrmToOnlineExecutable
                     }
                     else
                     {
-                        // The logical name of the original reference is kept, so a missing queue
-                        // is pointed at the configured id under the name "queue".
-                        userCheck["partyid"] = new EntityReference(entityReference.LogicalName,
+                        // A missing contact or queue is pointed at the configured fallback contact.
+                        userCheck["partyid"] = new EntityReference("contact",
                                                                        Tools.Configuration.OutlookLostContact);
 
                         Tools.TracelogWrite("Using Contct from Configration XML.",

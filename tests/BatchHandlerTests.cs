@@ -57,6 +57,7 @@ namespace CrmToOnlineExecutable.Tests
 
             Assert.Equal(2, Batches);
             Assert.True(_sent[0].HasFault);
+            Assert.Equal(2, _sent[0].SentBatchSize);
             Assert.Equal(("account", failing.Id, "duplicate"), _sent[0].Responses.Where(r => r.Fault != null).Select(r => (r.ItemReference.LogicalName, r.ItemReference.Id, r.Fault.Message)).Single());
             Assert.False(_sent[1].HasFault);
             Assert.Equal("Update", _sent[1].Responses.Single().RequestName);

@@ -45,6 +45,19 @@ namespace CrmToOnlineExecutable.Tests
         }
 
         [Fact]
+        public void MissingQueuePartyBecomesTheFallbackContact()
+        {
+            var fallback = Guid.NewGuid();
+            var connection = new ReceivingCrmConnection(FakeProxy.Create(Meta.Entity("email")), Meta.NewTools($"<OutlookLostContact>{fallback}</OutlookLostContact>"));
+            var party = new Entity("activityparty") { ["partyid"] = new EntityReference("queue", Guid.NewGuid()) };
+
+            var created = connection.CreateRecord(new Entity("email", Guid.NewGuid()) { ["to"] = new EntityCollection { Entities = { party } } }).Target;
+
+            var to = ((EntityCollection)created["to"]).Entities.Single().GetAttributeValue<EntityReference>("partyid");
+            Assert.Equal(("contact", fallback), (to.LogicalName, to.Id));
+        }
+
+        [Fact]
         public void UserLevelRecordsAreReadAsEachUserThenAsTheCallerAgain()
         {
             Guid alice = Guid.NewGuid(), bob = Guid.NewGuid(), view = Guid.NewGuid();

@@ -34,6 +34,7 @@ namespace CrmToOnlineExecutable.Tests
             var proxy = (FakeProxy)FormatterServices.GetUninitializedObject(typeof(FakeProxy));
             proxy.Metadata = metadata.ToDictionary(m => m.LogicalName);
             proxy.Query = q => new EntityCollection();
+            proxy.Respond = r => new ExecuteMultipleResponse { Results = { ["Responses"] = new ExecuteMultipleResponseItemCollection(), ["IsFaulted"] = false } };
             proxy.Calls = new List<object>();
             return proxy;
         }

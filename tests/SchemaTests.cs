@@ -11,7 +11,7 @@ namespace CrmToOnlineExecutable.Tests
     {
         public void Dispose() => File.Delete(StartFormTests.ConfigXml);
 
-        private static Plugin NewPlugin(StoppingPoint stop, string configuration = "") =>
+        internal static Plugin NewPlugin(StoppingPoint stop, string configuration = "") =>
             new Plugin(new ServiceLogin(), new ServiceLogin(), false, (t, l) => { }, (v, l) => { }, () => "0", () => "0", s => { }, s => { }, stop) { Tools = Meta.NewTools(configuration) };
 
         private static IntegerAttributeMetadata Integer(string name, int max) =>
