@@ -388,6 +388,7 @@ namespace CrmToOnlineExecutable
                     XElement mdata = xmlDocument.Descendants("RetrieveAllMetadata").FirstOrDefault();
                     if (mdata == null || !bool.TryParse(mdata.Value, out RetrieveAllMetadata))
                     {
+                        RetrieveAllMetadata = true;
                         TracelogWrite("Configuration RetrieveAllMetadata was not found", EntryType.Information,
                             Tracing.Configuration);
                     }
@@ -402,6 +403,7 @@ namespace CrmToOnlineExecutable
                     XElement mdata = xmlDocument.Descendants("CompareMetadata").FirstOrDefault();
                     if (mdata == null || !bool.TryParse(mdata.Value, out CreateSchemaFile))
                     {
+                        CreateSchemaFile = true;
                         TracelogWrite("Configuration CompareMetadata was not found or could not be set",
                             EntryType.Information, Tracing.Configuration);
                     }

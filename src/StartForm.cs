@@ -854,6 +854,10 @@ namespace CrmToOnlineExecutable
         {
             XDocument configFile = XDocument.Load(_configXmlFile);
 
+            if (!configFile.Descendants("BreakConditionIndex").Any())
+            {
+                configFile.Root?.Add(new XElement("BreakConditionIndex"));
+            }
             configFile.Descendants("BreakConditionIndex").First().Value = ComboBoxStoppingPoint.SelectedIndex.ToString();
 
             configFile.Save(_configXmlFile);
