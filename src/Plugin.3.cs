@@ -141,7 +141,6 @@ namespace CrmToOnlineExecutable
                     Tools.TracelogWrite("User mappings are invalid", Tracing.All);
                     _logError("User mappings are invalid");
 
-                    RaiseExecutionEndedEvent();
                     return;
                 }
 
@@ -150,7 +149,6 @@ namespace CrmToOnlineExecutable
                     Tools.TracelogWrite("System check of target failed", Tracing.All);
                     _logError("System check of target failed");
 
-                    RaiseExecutionEndedEvent();
                     return;
                 }
                 _moveProgressbar(20, 0);
@@ -238,7 +236,6 @@ namespace CrmToOnlineExecutable
                         _logError("Metadata Check stopped after evaluation");
                         Tools.TracelogWrite("Crm is not prepared", EntryType.Error, Tracing.All);
 
-                        RaiseExecutionEndedEvent();
                         return;
                     }
                 }

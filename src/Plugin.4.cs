@@ -683,8 +683,9 @@ namespace CrmToOnlineExecutable
                         }
                 }
 
-                // A failure while sending the last batch is only traced. The entity counter is
-                // then not advanced for this type, and the run goes on.
+                // A failure while sending the last batch counts each of its records as an error
+                // toward the limit below. The entity counter is then not advanced for this type.
+                var pendingCreates = batchHandler.Count;
                 try
                 {
                     tracker.DataDescription = string.Format("{0} / {1}", tracker.CurrentOnData, tracker.TotalOnData);
@@ -699,6 +700,8 @@ namespace CrmToOnlineExecutable
                 catch (Exception ex)
                 {
                     Tools.TracelogWrite($"Error during finish of batcher: {ex.Message}", EntryType.Error, Tracing.ServerCalls);
+                    _logError($"Error during finish of batcher: {ex.Message}");
+                    _continueCreate += pendingCreates;
                 }
 
                 _logInformation("Finshed Creating: " + entityname);

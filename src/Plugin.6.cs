@@ -211,7 +211,7 @@ namespace CrmToOnlineExecutable
                         _logError($"Error during adding members to lists: {ex.Message}");
                         Tools.TracelogWrite($"Error during adding members to list {ex.Message}", EntryType.Error, Tracing.ServerCalls);
                     }
-                    progress.CurrentOnData = listGroup.Count();
+                    progress.CurrentOnData += listGroup.Count();
                     progress.EntityDescription = $"Checking ListMembers {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
                 }
             }

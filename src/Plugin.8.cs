@@ -24,9 +24,9 @@ namespace CrmToOnlineExecutable
         /// </summary>
         public void AddMissingRoles()
         {
-            // Maps each source role to a target role with the same name in the matching business
-            // unit, so records that reference the role can resolve to an existing target role
-            // rather than a new one.
+            // Maps each source role without a mapping to a target role with the same name in the
+            // matching business unit, so records that reference the role can resolve to an
+            // existing target role rather than a new one.
             Tools.TracelogWrite("AdMissingRoles started", Tracing.FunctionCalls);
 
             //? Log Information
@@ -76,17 +76,15 @@ namespace CrmToOnlineExecutable
                             ((EntityReference)r.ExtendedAttributes["businessunitid"]).Id == bu.Id);
 
                 //*if not continue
-                if (changeFound == null)
+                if (changeFound == null || Tools.EntityMapping.ContainsKey(role.ItemReference.Id))
                 {
                     // No target role with that name in that business unit means the entry stays
-                    // unmapped.
+                    // unmapped; a role that is already mapped keeps its mapping.
                     continue;
                 }
 
                 //* Add to list
                 Tools.TracelogWrite("Role will be added to EntityMapping", Tracing.Data);
-                // The indexer overwrites any mapping already present for this source role id, so
-                // the match found here takes precedence.
                 Tools.EntityMapping[role.ItemReference.Id] = changeFound.ItemReference;
             }
 
@@ -232,148 +230,160 @@ namespace CrmToOnlineExecutable
         /// </summary>
         public void RemoveCascade()
         {
-            // Configuration and the Tools instance are rebuilt here, before the first trace call,
-            // so tracing and file paths use the configuration from this run.
-            Tools.CreateDirectories();
-
-            //? Load Configuration
-            _logInformation("Loading Configuration");
-
-            var config = new Config(_oldServiceLogin, _newServiceLogin);
-
-            _logInformation("Configuration loaded");
-
-            Tools = new Tools(config);
-            Tools.TracelogWrite("RemoveCascade started", Tracing.FunctionCalls);
-
-            //? Connect to Organization Service
-            
-            //*Get Organisation Service
-            if (_newServiceLogin.IsEmpty)
-            {
-                _logInformation("Getting Target Service from Config");
-                // An empty login means the target service comes from the stored configuration.
-                // Otherwise a new service is created from the supplied login.
-                _newService = config.ReceivedOrganizationService;
-            }
-            else
-            {
-                _logInformation("Creating OrganizationService for Target System");
-                _newService = Tools.CreateOrganizationService(_newServiceLogin);
-            }
-
-            ReceivingCrm = new ReceivingCrmConnection(_newService, Tools);
-
-            //*Target Connection test
             try
             {
-                Tools.TracelogWrite("Checking Connection to RecievingCrm", Tracing.ServerCalls);
-                _logInformation("Execute WhoAmIRequest for Target System");
-                ReceivingCrm.CallerId = ((WhoAmIResponse)ReceivingCrm.OrganizationService.Execute(new WhoAmIRequest())).UserId;
-            }
-            catch (Exception)
-            {
-                // Any failure of the WhoAmI call is reported as a connection failure before
-                // metadata is read or any relationship is changed.
-                throw new Exception("Could not connect to Target System");
-            }
+                // Configuration and the Tools instance are rebuilt here, before the first trace call,
+                // so tracing and file paths use the configuration from this run.
+                Tools.CreateDirectories();
 
-            //? Get Metedata
-            _logInformation("Retrieving Metadata from System");
-            var metadata = ReceivingCrm.RetrieveAllEntities();
+                //? Load Configuration
+                _logInformation("Loading Configuration");
 
-            //? Get Relationships of entities
-            Tools.TracelogWrite("Getting all Relationships", Tracing.Data);
-            // Relationships come only from user- or team-owned entities other than report. The
-            // comparer removes duplicates of the same relationship. The referencing entity must be
-            // customizable, managed, not report, and neither organization-owned, unowned nor
-            // business-parented. ReturnCascade uses an identical filter, so both methods work on
-            // the same set.
-            var relations = metadata
-                .Where(m => !(m.OwnershipType == OwnershipTypes.OrganizationOwned || m.OwnershipType == OwnershipTypes.None || m.LogicalName == "report"))
-                .SelectMany(m => m.OneToManyRelationships)
-                .Distinct(new OneToManyRelationshipComparer())
-                .Where(r =>
+                var config = new Config(_oldServiceLogin, _newServiceLogin);
+
+                _logInformation("Configuration loaded");
+
+                Tools = new Tools(config);
+                Tools.TracelogWrite("RemoveCascade started", Tracing.FunctionCalls);
+
+                //? Connect to Organization Service
+            
+                //*Get Organisation Service
+                if (_newServiceLogin.IsEmpty)
                 {
-                    // A referencing entity that is absent from the metadata yields null, and the
-                    // relationship is excluded.
-                    var refType = metadata.FirstOrDefault(m => m.LogicalName == r.ReferencingEntity)?.OwnershipType;
-                    if (!(refType != null && r.IsCustomizable.Value))
-                    {
-                        return false;
-                    }
-
-                    if (!(r.IsManaged.Value && r.ReferencingEntity != "report"))
-                    {
-                        return false;
-                    }
-
-                    return !new OwnershipTypes[3] { OwnershipTypes.OrganizationOwned, OwnershipTypes.None, OwnershipTypes.BusinessParented }.Contains(refType.Value);
-                }).ToList();
-
-            //?Write Migration File
-            Tools.WriteCascadeConfiguration(relations);
-
-            //? Change Configuration
-            _logInformation("Metadata was found");
-            // Relationship updates are sent in batches of 5. Faults are reported per batch through
-            // the handler below rather than thrown.
-            var handler = new BatchHandler(ReceivingCrm.OrganizationService, Tools, 5);
-            handler.BatchSentEvent += RelationshipChangeBatchExecutedHandler;
-            var progress = new ProgressTracker(_changeProgressbarLabel, _moveProgressbar, _readCreateCounter, _readUpdateCounter);
-
-            //*Setting counters on 0
-            progress.TotalOnEntity = relations.Count;
-            // For example, 23 relationships with none processed shows "0 / 23".
-            progress.EntityDescription = $"Beziehungen entkaskadieren: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
-            int batchCounter = 0;
-            foreach (var relation in relations)
-            {
-                Tools.TracelogWrite(string.Format("Decascading relationship {0}", relation.SchemaName), Tracing.Data);
-
-                //*Setting cascade configuration to NoCascade
-                var conf = new CascadeConfiguration()
-                {
-                    Assign = CascadeType.NoCascade,
-                    Reparent = CascadeType.NoCascade,
-                    Share = CascadeType.NoCascade,
-                    Unshare = CascadeType.NoCascade,
-                };
-                relation.CascadeConfiguration = conf;
-
-                var request = new UpdateRelationshipRequest
-                {
-                    MergeLabels = false,
-                    Relationship = new OneToManyRelationshipMetadata()
-                    {
-                        CascadeConfiguration = conf,
-                        MetadataId = relation.MetadataId,
-                        SchemaName = relation.SchemaName,
-                    },
-                };
-                // Update the relationship definition.
-                handler.Add(request);
-                batchCounter++;
-                // The progress display is refreshed every 10 relationships to limit UI updates.
-                // With 23 relationships it shows 10, then 20, and then 23 after the loop.
-                if (batchCounter % 10 == 0)
-                {
-                    Tools.TracelogWrite(string.Format("{0} Reltionships finished", batchCounter), Tracing.Data);
-                    progress.CurrentOnEntity = batchCounter;
-                    progress.EntityDescription = $"Beziehungen entkaskadieren: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
+                    _logInformation("Getting Target Service from Config");
+                    // An empty login means the target service comes from the stored configuration.
+                    // Otherwise a new service is created from the supplied login.
+                    _newService = config.ReceivedOrganizationService;
                 }
-            }
-            // This covers the remainder that did not reach a multiple of 10.
-            progress.CurrentOnEntity = batchCounter;
-            progress.EntityDescription = $"Beziehungen entkaskadieren: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
-            // Requests still queued in a batch that is not yet full are sent only when Finish is
-            // called, so it must run before the end event.
-            handler.Finish();
+                else
+                {
+                    _logInformation("Creating OrganizationService for Target System");
+                    _newService = Tools.CreateOrganizationService(_newServiceLogin);
+                }
 
-            _logInformation("Removing Cascade finished");
-            Tools.TracelogWrite("RemoveCascade ended", Tracing.FunctionCalls);
-            Tools.FinishWrite();
-            RaiseExecutionEndedEvent();
+                ReceivingCrm = new ReceivingCrmConnection(_newService, Tools);
+
+                //*Target Connection test
+                try
+                {
+                    Tools.TracelogWrite("Checking Connection to RecievingCrm", Tracing.ServerCalls);
+                    _logInformation("Execute WhoAmIRequest for Target System");
+                    ReceivingCrm.CallerId = ((WhoAmIResponse)ReceivingCrm.OrganizationService.Execute(new WhoAmIRequest())).UserId;
+                }
+                catch (Exception)
+                {
+                    // Any failure of the WhoAmI call is reported as a connection failure before
+                    // metadata is read or any relationship is changed.
+                    throw new Exception("Could not connect to Target System");
+                }
+
+                //? Get Metedata
+                _logInformation("Retrieving Metadata from System");
+                var metadata = ReceivingCrm.RetrieveAllEntities();
+
+                //? Get Relationships of entities
+                Tools.TracelogWrite("Getting all Relationships", Tracing.Data);
+                // Relationships come only from user- or team-owned entities other than report. The
+                // comparer removes duplicates of the same relationship. The referencing entity must be
+                // customizable, managed, not report, and neither organization-owned, unowned nor
+                // business-parented. ReturnCascade uses an identical filter, so both methods work on
+                // the same set.
+                var relations = metadata
+                    .Where(m => !(m.OwnershipType == OwnershipTypes.OrganizationOwned || m.OwnershipType == OwnershipTypes.None || m.LogicalName == "report"))
+                    .SelectMany(m => m.OneToManyRelationships)
+                    .Distinct(new OneToManyRelationshipComparer())
+                    .Where(r =>
+                    {
+                        // A referencing entity that is absent from the metadata yields null, and the
+                        // relationship is excluded.
+                        var refType = metadata.FirstOrDefault(m => m.LogicalName == r.ReferencingEntity)?.OwnershipType;
+                        if (!(refType != null && r.IsCustomizable.Value))
+                        {
+                            return false;
+                        }
+
+                        if (!(r.IsManaged.Value && r.ReferencingEntity != "report"))
+                        {
+                            return false;
+                        }
+
+                        return !new OwnershipTypes[3] { OwnershipTypes.OrganizationOwned, OwnershipTypes.None, OwnershipTypes.BusinessParented }.Contains(refType.Value);
+                    }).ToList();
+
+                //?Write Migration File
+                Tools.WriteCascadeConfiguration(relations);
+
+                //? Change Configuration
+                _logInformation("Metadata was found");
+                // Relationship updates are sent in batches of 5. Faults are reported per batch through
+                // the handler below rather than thrown.
+                var handler = new BatchHandler(ReceivingCrm.OrganizationService, Tools, 5);
+                handler.BatchSentEvent += RelationshipChangeBatchExecutedHandler;
+                var progress = new ProgressTracker(_changeProgressbarLabel, _moveProgressbar, _readCreateCounter, _readUpdateCounter);
+
+                //*Setting counters on 0
+                progress.TotalOnEntity = relations.Count;
+                // For example, 23 relationships with none processed shows "0 / 23".
+                progress.EntityDescription = $"Beziehungen entkaskadieren: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
+                int batchCounter = 0;
+                foreach (var relation in relations)
+                {
+                    Tools.TracelogWrite(string.Format("Decascading relationship {0}", relation.SchemaName), Tracing.Data);
+
+                    //*Setting cascade configuration to NoCascade
+                    var conf = new CascadeConfiguration()
+                    {
+                        Assign = CascadeType.NoCascade,
+                        Reparent = CascadeType.NoCascade,
+                        Share = CascadeType.NoCascade,
+                        Unshare = CascadeType.NoCascade,
+                    };
+                    relation.CascadeConfiguration = conf;
+
+                    var request = new UpdateRelationshipRequest
+                    {
+                        MergeLabels = false,
+                        Relationship = new OneToManyRelationshipMetadata()
+                        {
+                            CascadeConfiguration = conf,
+                            MetadataId = relation.MetadataId,
+                            SchemaName = relation.SchemaName,
+                        },
+                    };
+                    // Update the relationship definition.
+                    handler.Add(request);
+                    batchCounter++;
+                    // The progress display is refreshed every 10 relationships to limit UI updates.
+                    // With 23 relationships it shows 10, then 20, and then 23 after the loop.
+                    if (batchCounter % 10 == 0)
+                    {
+                        Tools.TracelogWrite(string.Format("{0} Reltionships finished", batchCounter), Tracing.Data);
+                        progress.CurrentOnEntity = batchCounter;
+                        progress.EntityDescription = $"Beziehungen entkaskadieren: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
+                    }
+                }
+                // This covers the remainder that did not reach a multiple of 10.
+                progress.CurrentOnEntity = batchCounter;
+                progress.EntityDescription = $"Beziehungen entkaskadieren: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
+                // Requests still queued in a batch that is not yet full are sent only when Finish is
+                // called, so it must run before the end event.
+                handler.Finish();
+
+                _logInformation("Removing Cascade finished");
+                Tools.TracelogWrite("RemoveCascade ended", Tracing.FunctionCalls);
+                Tools.FinishWrite();
+                RaiseExecutionEndedEvent();
+            }
+            catch (Exception e)
+            {
+                // A failed connection or request ends the job with its message instead of
+                // ending the program, and the window gets its controls back.
+                Tools?.TracelogWrite($"Execution error: {e}", EntryType.Error, Tracing.All);
+                _logError($"Execution error: {e.Message}");
+                Tools?.FinishWrite();
+                RaiseExecutionEndedEvent();
+            }
         }
 
         /// <summary>
@@ -402,140 +412,150 @@ namespace CrmToOnlineExecutable
         /// </summary>
         public void ReturnCascade()
         {
-            Tools.CreateDirectories();
-
-            //? Load Configuration
-            _logInformation("Loading Configuration");
-
-            var config = new Config(_oldServiceLogin, _newServiceLogin);
-
-            _logInformation("Configuration loaded");
-
-            Tools = new Tools(config);
-
-            Tools.TracelogWrite("ReturnCascade started", Tracing.FunctionCalls);
-            //? Connecto to Organization Service
-            if (_newServiceLogin.IsEmpty)
-            {
-                _logInformation("Getting Target Service from Config");
-                _newService = config.ReceivedOrganizationService;
-            }
-            else
-            {
-                _logInformation("Creating OrganizationService for Target System");
-                _newService = Tools.CreateOrganizationService(_newServiceLogin);
-            }
-
-            ReceivingCrm = new ReceivingCrmConnection(_newService, Tools);
-
-            //*Target Connection test
             try
             {
-                Tools.TracelogWrite("Checking Connection to RecievingCrm", Tracing.ServerCalls);
-                _logInformation("Execute WhoAmIRequest for Target System");
-                ReceivingCrm.CallerId = ((WhoAmIResponse)ReceivingCrm.OrganizationService.Execute(new WhoAmIRequest())).UserId;
-            }
-            catch (Exception)
-            {
-                throw new Exception("Could not connect to Target System");
-            }
+                Tools.CreateDirectories();
 
-            //? Get Metedata
-            _logInformation("Retrieving Metadata from System");
-            var metadata = ReceivingCrm.RetrieveAllEntities();
+                //? Load Configuration
+                _logInformation("Loading Configuration");
 
-            //? Get Relationships of entities
-            Tools.TracelogWrite("Getting all Relationships", Tracing.Data);
-            // This must stay identical to the filter in RemoveCascade, so that each relationship
-            // changed there is found again here by its schema name.
-            var relations = metadata
-                .Where(m => !(m.OwnershipType == OwnershipTypes.OrganizationOwned || m.OwnershipType == OwnershipTypes.None || m.LogicalName == "report"))
-                .SelectMany(m => m.OneToManyRelationships)
-                .Distinct(new OneToManyRelationshipComparer())
-                .Where(r =>
+                var config = new Config(_oldServiceLogin, _newServiceLogin);
+
+                _logInformation("Configuration loaded");
+
+                Tools = new Tools(config);
+
+                Tools.TracelogWrite("ReturnCascade started", Tracing.FunctionCalls);
+                //? Connecto to Organization Service
+                if (_newServiceLogin.IsEmpty)
                 {
-                    var refType = metadata.FirstOrDefault(m => m.LogicalName == r.ReferencingEntity)?.OwnershipType;
-                    if (!(refType != null && r.IsCustomizable.Value))
+                    _logInformation("Getting Target Service from Config");
+                    _newService = config.ReceivedOrganizationService;
+                }
+                else
+                {
+                    _logInformation("Creating OrganizationService for Target System");
+                    _newService = Tools.CreateOrganizationService(_newServiceLogin);
+                }
+
+                ReceivingCrm = new ReceivingCrmConnection(_newService, Tools);
+
+                //*Target Connection test
+                try
+                {
+                    Tools.TracelogWrite("Checking Connection to RecievingCrm", Tracing.ServerCalls);
+                    _logInformation("Execute WhoAmIRequest for Target System");
+                    ReceivingCrm.CallerId = ((WhoAmIResponse)ReceivingCrm.OrganizationService.Execute(new WhoAmIRequest())).UserId;
+                }
+                catch (Exception)
+                {
+                    throw new Exception("Could not connect to Target System");
+                }
+
+                //? Get Metedata
+                _logInformation("Retrieving Metadata from System");
+                var metadata = ReceivingCrm.RetrieveAllEntities();
+
+                //? Get Relationships of entities
+                Tools.TracelogWrite("Getting all Relationships", Tracing.Data);
+                // This must stay identical to the filter in RemoveCascade, so that each relationship
+                // changed there is found again here by its schema name.
+                var relations = metadata
+                    .Where(m => !(m.OwnershipType == OwnershipTypes.OrganizationOwned || m.OwnershipType == OwnershipTypes.None || m.LogicalName == "report"))
+                    .SelectMany(m => m.OneToManyRelationships)
+                    .Distinct(new OneToManyRelationshipComparer())
+                    .Where(r =>
                     {
-                        return false;
+                        var refType = metadata.FirstOrDefault(m => m.LogicalName == r.ReferencingEntity)?.OwnershipType;
+                        if (!(refType != null && r.IsCustomizable.Value))
+                        {
+                            return false;
+                        }
+
+                        if (!(r.IsManaged.Value && r.ReferencingEntity != "report"))
+                        {
+                            return false;
+                        }
+
+                        return !new OwnershipTypes[3] { OwnershipTypes.OrganizationOwned, OwnershipTypes.None, OwnershipTypes.BusinessParented }.Contains(refType.Value);
+                    }).ToList();
+
+                //?Reading CascadeConfiguration
+                Dictionary<string, CascadeConfiguration> configurations;
+                // If the saved configuration cannot be read, no relationship is changed, but the end
+                // event is still raised so the caller does not wait.
+                try
+                {
+                    configurations = Tools.ReadCascadeConfiguration();
+                }
+                catch (Exception ex)
+                {
+                    _logError("Could not read Configuration: " + ex.Message);
+                    Tools.TracelogWrite(string.Format("Configuration was not read: {0}", ex.Message + Environment.NewLine + ex.StackTrace), EntryType.Error, Tracing.FileAccess);
+                    Tools.FinishWrite();
+                    RaiseExecutionEndedEvent();
+                    return;
+                }
+
+                //? Change Relationship Cascade
+            
+                var handler = new BatchHandler(ReceivingCrm.OrganizationService, Tools, 10);
+                handler.BatchSentEvent += RelationshipChangeBatchExecutedHandler;
+                var progress = new ProgressTracker(_changeProgressbarLabel, _moveProgressbar, _readCreateCounter, _readUpdateCounter) { TotalOnEntity = relations.Count };
+                progress.EntityDescription = $"Beziehungen wiederherstellen: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
+                int batchCounter = 0;
+                foreach (var relation in relations)
+                {
+                    Tools.TracelogWrite(string.Format("Cascading relationship {0}", relation.SchemaName), Tracing.Data);
+                    // Relationships that have no saved entry, for example ones added after
+                    // RemoveCascade ran, are skipped with a warning and keep their current cascade
+                    // settings.
+                    if (!configurations.ContainsKey(relation.SchemaName))
+                    {
+                        Tools.TracelogWrite(string.Format("Configuration for relationship {0} was not found", relation.SchemaName), EntryType.Warning, Tracing.Data);
+                        continue;
                     }
 
-                    if (!(r.IsManaged.Value && r.ReferencingEntity != "report"))
+                    var request = new UpdateRelationshipRequest
                     {
-                        return false;
+                        MergeLabels = true,
+                        // Set the Relationship ID.
+                        Relationship = new OneToManyRelationshipMetadata()
+                        {
+                            CascadeConfiguration = configurations[relation.SchemaName],
+                            SchemaName = relation.SchemaName,
+                            MetadataId = relation.MetadataId,
+                        },
+                    };
+                    // Update the relationship definition.
+                    handler.Add(request);
+                    batchCounter++;
+                    // Only relationships that are actually queued are counted, so the final count can
+                    // be lower than the total when entries are skipped.
+                    if (batchCounter % 10 == 0)
+                    {
+                        Tools.TracelogWrite(string.Format("{0} Reltionships finished", batchCounter), Tracing.Data);
+                        progress.CurrentOnEntity = batchCounter;
+                        progress.EntityDescription = $"Beziehungen wiederherstellen: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
                     }
+                }
+                progress.CurrentOnEntity = batchCounter;
+                progress.EntityDescription = $"Beziehungen wiederherstellen: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
+                handler.Finish();
 
-                    return !new OwnershipTypes[3] { OwnershipTypes.OrganizationOwned, OwnershipTypes.None, OwnershipTypes.BusinessParented }.Contains(refType.Value);
-                }).ToList();
-
-            //?Reading CascadeConfiguration
-            Dictionary<string, CascadeConfiguration> configurations;
-            // If the saved configuration cannot be read, no relationship is changed, but the end
-            // event is still raised so the caller does not wait.
-            try
-            {
-                configurations = Tools.ReadCascadeConfiguration();
-            }
-            catch (Exception ex)
-            {
-                _logError("Could not read Configuration: " + ex.Message);
-                Tools.TracelogWrite(string.Format("Configuration was not read: {0}", ex.Message + Environment.NewLine + ex.StackTrace), EntryType.Error, Tracing.FileAccess);
+                // The saved configuration is removed only after all batches have been sent.
+                Tools.DeleteCascadeConfiguration();
+                Tools.TracelogWrite("ReturnCascade ended", Tracing.FunctionCalls);
                 Tools.FinishWrite();
                 RaiseExecutionEndedEvent();
-                return;
             }
-
-            //? Change Relationship Cascade
-            
-            var handler = new BatchHandler(ReceivingCrm.OrganizationService, Tools, 10);
-            handler.BatchSentEvent += RelationshipChangeBatchExecutedHandler;
-            var progress = new ProgressTracker(_changeProgressbarLabel, _moveProgressbar, _readCreateCounter, _readUpdateCounter) { TotalOnEntity = relations.Count };
-            progress.EntityDescription = $"Beziehungen wiederherstellen: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
-            int batchCounter = 0;
-            foreach (var relation in relations)
+            catch (Exception e)
             {
-                Tools.TracelogWrite(string.Format("Cascading relationship {0}", relation.SchemaName), Tracing.Data);
-                // Relationships that have no saved entry, for example ones added after
-                // RemoveCascade ran, are skipped with a warning and keep their current cascade
-                // settings.
-                if (!configurations.ContainsKey(relation.SchemaName))
-                {
-                    Tools.TracelogWrite(string.Format("Configuration for relationship {0} was not found", relation.SchemaName), EntryType.Warning, Tracing.Data);
-                    continue;
-                }
-
-                var request = new UpdateRelationshipRequest
-                {
-                    MergeLabels = true,
-                    // Set the Relationship ID.
-                    Relationship = new OneToManyRelationshipMetadata()
-                    {
-                        CascadeConfiguration = configurations[relation.SchemaName],
-                        SchemaName = relation.SchemaName,
-                        MetadataId = relation.MetadataId,
-                    },
-                };
-                // Update the relationship definition.
-                handler.Add(request);
-                batchCounter++;
-                // Only relationships that are actually queued are counted, so the final count can
-                // be lower than the total when entries are skipped.
-                if (batchCounter % 10 == 0)
-                {
-                    Tools.TracelogWrite(string.Format("{0} Reltionships finished", batchCounter), Tracing.Data);
-                    progress.CurrentOnEntity = batchCounter;
-                    progress.EntityDescription = $"Beziehungen wiederherstellen: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
-                }
+                Tools?.TracelogWrite($"Execution error: {e}", EntryType.Error, Tracing.All);
+                _logError($"Execution error: {e.Message}");
+                Tools?.FinishWrite();
+                RaiseExecutionEndedEvent();
             }
-            progress.CurrentOnEntity = batchCounter;
-            progress.EntityDescription = $"Beziehungen wiederherstellen: {progress.CurrentOnEntity} / {progress.TotalOnEntity}";
-            handler.Finish();
-
-            // The saved configuration is removed only after all batches have been sent.
-            Tools.DeleteCascadeConfiguration();
-            Tools.TracelogWrite("ReturnCascade ended", Tracing.FunctionCalls);
-            Tools.FinishWrite();
-            RaiseExecutionEndedEvent();
         }
 
         #endregion

@@ -53,13 +53,13 @@ namespace CrmToOnlineExecutable
 
             foreach (var sm in sourceMetadata)
             {
-                // Entities excluded in the configuration are logged but leave CurrentOnEntity
-                // unchanged. This differs from the other two branches, so with any exclusions the
-                // counter ends below TotalOnEntity.
+                // Entities excluded in the configuration are logged and counted like the other
+                // two branches, so the counter reaches TotalOnEntity.
                 if (excludetEntitiesList.Contains(sm.LogicalName))
                 {
                     _logInformation("CompareSchema not compared for: " + sm.SchemaName + " because is excluted in config file");
                     Tools.TracelogWrite("CompareSchema not compared for: " + sm.SchemaName + " because is excluted in config file", Tracing.Metadata);
+                    tracker.CurrentOnEntity++;
                 }
                 else if (!Tools.Entities.Contains(sm.LogicalName))
                 {

@@ -19,9 +19,9 @@ namespace CrmToOnlineExecutable.Tests
     {
         public void Dispose() => File.Delete(StartFormTests.ConfigXml);
 
-        private static Plugin NewPlugin(FakeProxy source, FakeProxy target)
+        private static Plugin NewPlugin(FakeProxy source, FakeProxy target, string configuration = "")
         {
-            var plugin = SchemaTests.NewPlugin(StoppingPoint.Never);
+            var plugin = SchemaTests.NewPlugin(StoppingPoint.Never, configuration);
             plugin.SourceCrm = new SourceCrmConnection(source, plugin.Tools);
             plugin.ReceivingCrm = new ReceivingCrmConnection(target, plugin.Tools);
             return plugin;
@@ -102,6 +102,61 @@ namespace CrmToOnlineExecutable.Tests
 
             var grant = Sent(target).OfType<GrantAccessRequest>().Single();
             Assert.Equal(("account", targetAccount, "systemuser", targetUser), (grant.Target.LogicalName, grant.Target.Id, grant.PrincipalAccess.Principal.LogicalName, grant.PrincipalAccess.Principal.Id));
+        }
+
+        [Fact]
+        public void LastCreateBatchThatCannotBeSentCountsTowardTheErrorLimit()
+        {
+            var source = FakeProxy.Create(Meta.Entity("account"));
+            source.Query = q => new EntityCollection { Entities = { new Entity("account", Guid.NewGuid()) { ["name"] = "Contoso" } } };
+            var target = FakeProxy.Create(Meta.Entity("account"));
+            target.Respond = r => throw new TimeoutException();
+            var plugin = NewPlugin(source, target, "<ExceptionBreak>0</ExceptionBreak>");
+            plugin.Tools.Entities.RemoveAll(e => e != "account");
+
+            Assert.Equal("Create was aborted due to too many Errors", Assert.Throws<Exception>(() => plugin.CreateEntities()).Message);
+        }
+
+        [Fact]
+        public void MissingRolesAreMappedByNameInTheirBusinessUnitAndMappedRolesKeepTheirTarget()
+        {
+            Guid unit = Guid.NewGuid(), sales = Guid.NewGuid(), service = Guid.NewGuid(), createdSales = Guid.NewGuid(), targetService = Guid.NewGuid();
+            Entity Role(Guid id, string name) => new Entity("role", id) { ["name"] = name, ["businessunitid"] = new EntityReference("businessunit", unit) };
+            var target = FakeProxy.Create(Meta.Entity("role"));
+            target.Query = q => new EntityCollection { Entities = { Role(Guid.NewGuid(), "Sales"), Role(targetService, "Service") } };
+            var plugin = NewPlugin(FakeProxy.Create(), target);
+            plugin.SourceCrm.ChangeInformation.AddRange(new EntityCollection(new List<Entity> { Role(sales, "Sales"), Role(service, "Service") }), Tools.ExtendedAttributes["role"]);
+            plugin.Tools.EntityMapping[sales] = new EntityReference("role", createdSales);
+
+            plugin.AddMissingRoles();
+
+            Assert.Equal(createdSales, plugin.Tools.EntityMapping[sales].Id);
+            Assert.Equal(targetService, plugin.Tools.EntityMapping[service].Id);
+        }
+
+        [Fact]
+        public void PersonalViewsAreUpdatedAsTheirMappedOwnerAndLaterCallsAsTheCallerAgain()
+        {
+            Guid view = Guid.NewGuid(), owner = Guid.NewGuid(), mappedOwner = Guid.NewGuid();
+            EntityMetadata[] Metadata() => new[] { Meta.Entity("systemuser"), Meta.Entity("userquery").Set("PrimaryIdAttribute", "userqueryid") };
+            var source = FakeProxy.Create(Metadata());
+            source.Query = q => ((QueryExpression)q).EntityName == "systemuser"
+                ? new EntityCollection { Entities = { new Entity("systemuser", owner) { ["lastname"] = "Owner" } } }
+                : new EntityCollection { Entities = { new Entity("userquery", view) { ["ownerid"] = new EntityReference("systemuser", owner) } } };
+            var target = FakeProxy.Create(Metadata());
+            var sentAs = new List<Guid>();
+            var respond = target.Respond;
+            target.Respond = r => { sentAs.Add(target.CallerId); return respond(r); };
+            var plugin = NewPlugin(source, target);
+            plugin.Tools.UpdateEntities = new List<string> { "userquery" };
+            plugin.Tools.Configuration.UserMapping[owner] = mappedOwner;
+            plugin.SourceCrm.ChangeInformation.Add(new ChangeInformation(new Entity("userquery", view)));
+            typeof(Plugin).GetField("_plugInSteps", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(plugin, new PlugInStepCollection(plugin.ReceivingCrm, plugin.Tools, false));
+
+            plugin.UpdateEntities();
+
+            Assert.Equal(new[] { mappedOwner }, sentAs);
+            Assert.Equal(Guid.Empty, target.CallerId);
         }
     }
 }

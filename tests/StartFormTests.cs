@@ -81,6 +81,7 @@ namespace CrmToOnlineExecutable.Tests
         [InlineData("buttonStart")]
         [InlineData("CreateAttachments")]
         [InlineData("UpdateUser")]
+        [InlineData("RemoveCascade")]
         public void JobWithNothingListeningEndsInTheConnectionErrorAndGivesTheControlsBack(string button)
         {
             using (var form = ShowStartForm())
