@@ -56,10 +56,11 @@ namespace CrmToOnlineExecutable
         public Guid CallerId;
 
         /// <summary>
-        /// Starts empty rather than null, so Concat in GetEntityMetadata and the Length check in
-        /// RetrieveAllEntities need no null handling.
+        /// Starts empty rather than null, so Concat in GetEntityMetadata needs no null handling.
         /// </summary>
         protected EntityMetadata[] EntityMetadata = new EntityMetadata[0];
+
+        private bool _allEntitiesRetrieved;
 
         /// <summary>
         /// All information which need to be migrated or written into the Target System Excecutable will have this data be gathered from source
@@ -78,9 +79,9 @@ namespace CrmToOnlineExecutable
         public EntityMetadata[] RetrieveAllEntities()
         {
             Tools.TracelogWrite("RetrieveAllEntities started", Tracing.FunctionCalls);
-            // Only an empty cache triggers the full retrieve; once GetEntityMetadata has cached
-            // one entity, this returns that partial array instead of all entities.
-            if (EntityMetadata.Length == 0)
+            // The full retrieve runs once; entities that GetEntityMetadata cached before it
+            // don't stand in for all entities.
+            if (!_allEntitiesRetrieved)
             {
                 var req = new RetrieveAllEntitiesRequest
                 {
@@ -90,6 +91,7 @@ namespace CrmToOnlineExecutable
 
                 var resp = (RetrieveAllEntitiesResponse)OrganizationService.Execute(req);
                 EntityMetadata = resp.EntityMetadata;
+                _allEntitiesRetrieved = true;
             }
 
             Tools.TracelogWrite("RetrieveAllEntities ended", Tracing.FunctionCalls);
@@ -477,10 +479,14 @@ namespace CrmToOnlineExecutable
         {
             Tools.TracelogWrite("GetQueueId started", Tracing.FunctionCalls);
             Tools.TracelogWrite("Getting queue attribute from this containing entity", Tracing.Data);
-            // Picks the first lookup whose only target is queue. If none exists the name is null
-            // and the Retrieve below is given a column set built from a null name.
+            // Picks the first lookup whose only target is queue. If none exists there is no queue
+            // to read, and null is returned.
             var queryAttribute = GetEntityMetadata(overheadData.LogicalName).Attributes.FirstOrDefault(a => a is LookupAttributeMetadata && ((LookupAttributeMetadata)a).Targets.Contains("queue") && ((LookupAttributeMetadata)a).Targets.Length == 1)?.LogicalName;
             Tools.TracelogWrite($"Attributeame {queryAttribute} was found", Tracing.Data);
+            if (queryAttribute == null)
+            {
+                return null;
+            }
 
             Tools.TracelogWrite("Getting QueueReference from overarching Record", Tracing.ServerCalls);
             var queueEntity = OrganizationService.Retrieve(overheadData.LogicalName, overheadData.Id, new ColumnSet(queryAttribute));
@@ -592,13 +598,14 @@ namespace CrmToOnlineExecutable
             }
             catch (Exception ex)
             {
-                // Any failure with an expired or expiry-less token re-authenticates and retries
-                // without counting, so a token that stays expired after Authenticate keeps
-                // recursing without ever reaching the wait or the rethrow.
-                if (OrganizationProxy.SecurityTokenResponse != null && (OrganizationProxy.SecurityTokenResponse.Response.Lifetime.Expires == null || OrganizationProxy.SecurityTokenResponse.Response.Lifetime.Expires <= DateTime.UtcNow))
+                // A failure with an expired or expiry-less token re-authenticates and retries
+                // without counting, once per run of failures; a token that stays expired after
+                // Authenticate then goes through the counted wait and the rethrow.
+                if (!_reauthenticated && OrganizationProxy.SecurityTokenResponse != null && (OrganizationProxy.SecurityTokenResponse.Response.Lifetime.Expires == null || OrganizationProxy.SecurityTokenResponse.Response.Lifetime.Expires <= DateTime.UtcNow))
                 {
                     Tools.TracelogWrite("Token expired - Authenticating (execute multiple)", Tracing.ServerCalls);
                     OrganizationProxy.Authenticate();
+                    _reauthenticated = true;
                     Tools.TracelogWrite("Authenticated (execute multiple)", Tracing.ServerCalls);
                 }
                 else
@@ -607,6 +614,7 @@ namespace CrmToOnlineExecutable
 
                     if (!HandleWaiting(ex))
                     {
+                        _reauthenticated = false;
                         throw;
                     }
                 }
@@ -619,10 +627,12 @@ namespace CrmToOnlineExecutable
             // Any success resets the consecutive failure count, so only unbroken runs of failures
             // reach the HandleWaiting limit.
             _errorCount = 0;
+            _reauthenticated = false;
             return entityCollection;
         }
 
         private int _errorCount;
+        private bool _reauthenticated;
 
         /// <summary>
         /// Wait x minuets if Retrive multiple failed 3 times within y hours

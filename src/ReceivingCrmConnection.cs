@@ -743,16 +743,16 @@ namespace CrmToOnlineExecutable
                 EntityCollection users = ExecuteRetrieveMultiple(new FetchExpression(queryUsersOfTeam));
                 bool foundUser = false;
                 List<Guid> addedUsers = new List<Guid>();
+                List<Guid> removedUsers = new List<Guid>();
                 foreach (KeyValuePair<Guid, EntityReference> userReference in Tools.EntityMapping)
                 {
                     if (userReference.Value.LogicalName != "systemuser")
                     {
                         continue;
                     }
-                    // For each mapped user, members are scanned until that user is found. The
-                    // first member met that is neither mapped nor the caller is removed, and the
-                    // scan then stops. At most one member is removed per mapped user, and a mapped
-                    // user that is found after such a removal is still added again.
+                    // For each mapped user, members are scanned until that user is found. Each
+                    // member met that is neither mapped nor the caller is removed once, and the
+                    // scan goes on.
                     foundUser = false;
                     foreach (Entity user in users.Entities)
                     {
@@ -766,7 +766,7 @@ namespace CrmToOnlineExecutable
                                     userReference.Value.Id), Tracing.Data);
                             break;
                         }
-                        if (Tools.EntityMapping.ContainsValue(new EntityReference("systemuser", currentUser)))
+                        if (Tools.EntityMapping.ContainsValue(new EntityReference("systemuser", currentUser)) || removedUsers.Contains(currentUser))
                         {
                             continue;
                         }
@@ -787,10 +787,10 @@ namespace CrmToOnlineExecutable
                         removeMemberRequest.TeamId = Tools.Configuration.CrmToOnlineUserTeamId;
                         removeMemberRequest.MemberIds = new[] { currentUser };
                         OrganizationService.Execute(removeMemberRequest);
+                        removedUsers.Add(currentUser);
                         Tools.TracelogWrite(
                             string.Format("User '{0}' has been removed from the CrmToOnlineUserTeam.",
                                          currentUser), Tracing.Data);
-                        break;
                     } //Users
 
                     if (foundUser)

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using Microsoft.Crm.Sdk.Messages;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Messages;
 using Microsoft.Xrm.Sdk.Metadata;
 using Microsoft.Xrm.Sdk.Query;
 using Xunit;
@@ -77,6 +79,56 @@ namespace CrmToOnlineExecutable.Tests
             Assert.Equal(new[] { Guid.Empty, alice, bob }, callers);
             Assert.Equal(view, views.Entities.Single().Id);
             Assert.Equal(Guid.Empty, source.CallerId);
+        }
+
+        [Fact]
+        public void AllEntitiesAreRetrievedEvenAfterOneWasCached()
+        {
+            var target = FakeProxy.Create(Meta.Entity("team"));
+            target.Respond = r => new RetrieveAllEntitiesResponse { Results = { ["EntityMetadata"] = new[] { Meta.Entity("team"), Meta.Entity("account") } } };
+            var connection = new ReceivingCrmConnection(target, Meta.NewTools());
+
+            connection.GetEntityMetadata("team");
+
+            Assert.Equal(new[] { "team", "account" }, connection.RetrieveAllEntities().Select(m => m.LogicalName));
+        }
+
+        [Fact]
+        public void RecordWithoutAQueueLookupHasNoQueue()
+        {
+            var connection = new ReceivingCrmConnection(FakeProxy.Create(Meta.Entity("systemuser")), Meta.NewTools());
+
+            Assert.Null(connection.GetQueueId(new EntityReference("systemuser", Guid.NewGuid())));
+        }
+
+        [Fact]
+        public void QueryThatKeepsFailingWithAnExpiredTokenAuthenticatesOnceThenGivesUp()
+        {
+            var target = FakeProxy.Create();
+            target.Query = q => throw new TimeoutException();
+            target.ExpireToken();
+            var connection = new ReceivingCrmConnection(target, Meta.NewTools("<ExceptionBreak>0</ExceptionBreak>"));
+
+            Assert.Throws<TimeoutException>(() => connection.ExecuteRetrieveMultiple(new QueryExpression("account")));
+            Assert.Equal(1, target.Authentications);
+        }
+
+        [Fact]
+        public void UserTeamLosesEachUnmappedMemberOnceAndGainsOnlyTheMissingMappedUsers()
+        {
+            Guid stranger = Guid.NewGuid(), alice = Guid.NewGuid(), bob = Guid.NewGuid();
+            var target = FakeProxy.Create();
+            target.Query = q => new EntityCollection { Entities = { new Entity("teammembership") { ["systemuserid"] = stranger }, new Entity("teammembership") { ["systemuserid"] = alice } } };
+            target.Respond = r => new OrganizationResponse();
+            var tools = Meta.NewTools();
+            tools.Configuration.CrmToOnlineUserTeamId = _team;
+            tools.EntityMapping[Guid.NewGuid()] = new EntityReference("systemuser", alice);
+            tools.EntityMapping[Guid.NewGuid()] = new EntityReference("systemuser", bob);
+
+            new ReceivingCrmConnection(target, tools) { CallerId = alice }.CreateCtoUserTeam();
+
+            Assert.Equal(new[] { stranger }, target.Calls.OfType<RemoveMembersTeamRequest>().SelectMany(r => r.MemberIds));
+            Assert.Equal(new[] { bob }, target.Calls.OfType<AddMembersTeamRequest>().SelectMany(r => r.MemberIds));
         }
     }
 }

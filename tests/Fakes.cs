@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.IdentityModel.Protocols.WSTrust;
 using System.Reflection;
 using System.Runtime.Serialization;
 using Microsoft.Xrm.Sdk;
@@ -37,6 +38,22 @@ namespace CrmToOnlineExecutable.Tests
             proxy.Respond = r => new ExecuteMultipleResponse { Results = { ["Responses"] = new ExecuteMultipleResponseItemCollection(), ["IsFaulted"] = false } };
             proxy.Calls = new List<object>();
             return proxy;
+        }
+
+        public int Authentications;
+
+        /// <summary>
+        /// Gives the proxy a token whose lifetime has ended.
+        /// </summary>
+        public void ExpireToken() =>
+            SecurityTokenResponse = new SecurityTokenResponse { Response = new RequestSecurityTokenResponse { Lifetime = new Lifetime(DateTime.UtcNow.AddHours(-2), DateTime.UtcNow.AddHours(-1)) } };
+
+        /// <summary>
+        /// Counts the authentications and ends a loop of them.
+        /// </summary>
+        protected override void AuthenticateCore()
+        {
+            if (++Authentications > 3) throw new InvalidOperationException("authenticated again and again");
         }
 
         protected override OrganizationResponse ExecuteCore(OrganizationRequest request)
