@@ -413,7 +413,7 @@ namespace CrmToOnlineExecutable
 						CancelExecution();
 					}
 				}
-				// If Finish throws, the error is only traced and CurrentOnEntity is not increased
+				// If Finish throws, the error is reported and CurrentOnEntity is not increased
 				// for this entity; the loop goes on with the next entity.
 				try
 				{
@@ -426,6 +426,7 @@ namespace CrmToOnlineExecutable
 				catch (Exception ex)
 				{
 					Tools.TracelogWrite("Error during finish of batcher: " + ex.Message, EntryType.Error, Tracing.ServerCalls);
+					_logError("Error during finish of batcher: " + ex.Message);
 				}
 				_logInformation("Finished Updating: " + entity);
 			}

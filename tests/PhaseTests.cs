@@ -19,11 +19,12 @@ namespace CrmToOnlineExecutable.Tests
     {
         public void Dispose() => File.Delete(StartFormTests.ConfigXml);
 
-        private static Plugin NewPlugin(FakeProxy source, FakeProxy target, string configuration = "")
+        private static Plugin NewPlugin(FakeProxy source, FakeProxy target, string configuration = "", WriteError logError = null)
         {
-            var plugin = SchemaTests.NewPlugin(StoppingPoint.Never, configuration);
+            var plugin = SchemaTests.NewPlugin(StoppingPoint.Never, configuration, logError);
             plugin.SourceCrm = new SourceCrmConnection(source, plugin.Tools);
             plugin.ReceivingCrm = new ReceivingCrmConnection(target, plugin.Tools);
+            typeof(Plugin).GetField("_plugInSteps", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(plugin, new PlugInStepCollection(plugin.ReceivingCrm, plugin.Tools, false));
             return plugin;
         }
 
@@ -42,7 +43,6 @@ namespace CrmToOnlineExecutable.Tests
             var plugin = NewPlugin(source, target);
             plugin.Tools.Entities.RemoveAll(e => e != "quote");
             plugin.SourceCrm.ChangeInformation.Add(new ChangeInformation(new Entity("quote", quote) { ["statuscode"] = new OptionSetValue(4) }));
-            typeof(Plugin).GetField("_plugInSteps", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(plugin, new PlugInStepCollection(plugin.ReceivingCrm, plugin.Tools, false));
 
             typeof(Plugin).GetMethod("CreateResolutions", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(plugin, null);
 
@@ -118,6 +118,24 @@ namespace CrmToOnlineExecutable.Tests
         }
 
         [Fact]
+        public void LastUpdateBatchThatCannotBeSentIsReported()
+        {
+            var account = Guid.NewGuid();
+            var source = FakeProxy.Create(Meta.Entity("systemuser"), Meta.Entity("account"));
+            source.Query = q => ((QueryExpression)q).EntityName == "account" ? new EntityCollection { Entities = { new Entity("account", account) } } : new EntityCollection();
+            var target = FakeProxy.Create(Meta.Entity("systemuser"), Meta.Entity("account"));
+            target.Respond = r => throw new TimeoutException();
+            var errors = new List<string>();
+            var plugin = NewPlugin(source, target, "<ExceptionBreak>0</ExceptionBreak>", errors.Add);
+            plugin.Tools.UpdateEntities = new List<string> { "account" };
+            plugin.SourceCrm.ChangeInformation.Add(new ChangeInformation(new Entity("account", account)));
+
+            plugin.UpdateEntities();
+
+            Assert.Contains(errors, e => e.StartsWith("Error during finish of batcher"));
+        }
+
+        [Fact]
         public void MissingRolesAreMappedByNameInTheirBusinessUnitAndMappedRolesKeepTheirTarget()
         {
             Guid unit = Guid.NewGuid(), sales = Guid.NewGuid(), service = Guid.NewGuid(), createdSales = Guid.NewGuid(), targetService = Guid.NewGuid();
@@ -151,7 +169,6 @@ namespace CrmToOnlineExecutable.Tests
             plugin.Tools.UpdateEntities = new List<string> { "userquery" };
             plugin.Tools.Configuration.UserMapping[owner] = mappedOwner;
             plugin.SourceCrm.ChangeInformation.Add(new ChangeInformation(new Entity("userquery", view)));
-            typeof(Plugin).GetField("_plugInSteps", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(plugin, new PlugInStepCollection(plugin.ReceivingCrm, plugin.Tools, false));
 
             plugin.UpdateEntities();
 

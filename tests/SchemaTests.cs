@@ -11,8 +11,8 @@ namespace CrmToOnlineExecutable.Tests
     {
         public void Dispose() => File.Delete(StartFormTests.ConfigXml);
 
-        internal static Plugin NewPlugin(StoppingPoint stop, string configuration = "") =>
-            new Plugin(new ServiceLogin(), new ServiceLogin(), false, (t, l) => { }, (v, l) => { }, () => "0", () => "0", s => { }, s => { }, stop) { Tools = Meta.NewTools(configuration) };
+        internal static Plugin NewPlugin(StoppingPoint stop, string configuration = "", WriteError logError = null) =>
+            new Plugin(new ServiceLogin(), new ServiceLogin(), false, (t, l) => { }, (v, l) => { }, () => "0", () => "0", s => { }, logError ?? (s => { }), stop) { Tools = Meta.NewTools(configuration) };
 
         private static IntegerAttributeMetadata Integer(string name, int max) =>
             Meta.Attribute<IntegerAttributeMetadata>("account", name).Set("MaxValue", max);
