@@ -196,7 +196,7 @@ namespace CrmToOnlineExecutable
             {
                 tracker.CurrentOnData = recordCollection.Count;
                 tracker.DataDescription = $"Retrieve all records with status from Target: {tracker.CurrentOnData} / {tracker.TotalOnData}";
-                var qexpression = new QueryExpression(entityname)
+                var query = new QueryExpression(entityname)
                 {
                     ColumnSet = columnset,
                     PageInfo = new PagingInfo
@@ -206,7 +206,7 @@ namespace CrmToOnlineExecutable
                         PagingCookie = pageCookie
                     }
                 };
-                returnCollection = ExecuteRetrieveMultiple(qexpression);
+                returnCollection = ExecuteRetrieveMultiple(query);
 
                 recordCollection.AddRange(returnCollection.Entities);
                 pageNum += 1;
@@ -214,7 +214,7 @@ namespace CrmToOnlineExecutable
                 // Reads the cookie from the request's own PageInfo, not from
                 // returnCollection.PagingCookie, so each request goes out with the cookie it
                 // started with and paging relies on PageNumber alone.
-                pageCookie = qexpression.PageInfo.PagingCookie;
+                pageCookie = query.PageInfo.PagingCookie;
 
             } while (returnCollection.MoreRecords);
             tracker.CurrentOnData = recordCollection.Count;
@@ -243,7 +243,7 @@ namespace CrmToOnlineExecutable
 
             ColumnSet columnset = new ColumnSet("statecode", "statuscode", "modifiedon");
 
-            QueryExpression qexpression = new QueryExpression
+            QueryExpression query = new QueryExpression
             {
                 EntityName = entityname,
                 ColumnSet = columnset,
@@ -254,7 +254,7 @@ namespace CrmToOnlineExecutable
                     PagingCookie = pageCookie                    
                 }
             };
-            EntityCollection returnCollection = ExecuteRetrieveMultiple(qexpression);
+            EntityCollection returnCollection = ExecuteRetrieveMultiple(query);
 
             // Advances the stored page only while more records exist; the final page resets the
             // state so the next call starts again at page 1.
@@ -262,7 +262,7 @@ namespace CrmToOnlineExecutable
                 _pageNumber += 1;
                 // Stores the request's own cookie, not returnCollection.PagingCookie, so the next
                 // call resumes by page number.
-                _pageCookie = qexpression.PageInfo.PagingCookie;
+                _pageCookie = query.PageInfo.PagingCookie;
                 return returnCollection;
             }
             else {
@@ -272,21 +272,21 @@ namespace CrmToOnlineExecutable
             }
         }
 
-        public EntityCollection GetPrinicpalObjectAccess()
+        public EntityCollection GetPrincipalObjectAccess()
         {
             var query = Tools.CreateFetchForRequiredAttributes(GetEntityMetadata("principalobjectaccess"));
 
             EntityCollection records;
             EntityCollection results = new EntityCollection();
 
-            var pGNumb = 1;
+            var pageNumber = 1;
             var cookie = string.Empty;
 
             do
             {
                 var pageInfo = new PagingInfo()
                 {
-                    PageNumber = pGNumb++,
+                    PageNumber = pageNumber++,
                     PagingCookie = cookie,
                     Count = 5000
                 };
@@ -411,12 +411,12 @@ namespace CrmToOnlineExecutable
 
         public Entity GetRootBusinessUnit()
         {
-            var qex = new QueryExpression("businessunit");
-            qex.Criteria.AddCondition(new ConditionExpression("parentbusinessunitid", ConditionOperator.Null));
+            var query = new QueryExpression("businessunit");
+            query.Criteria.AddCondition(new ConditionExpression("parentbusinessunitid", ConditionOperator.Null));
             EntityCollection retrieved;
             try
             {
-                retrieved = ExecuteRetrieveMultiple(qex);
+                retrieved = ExecuteRetrieveMultiple(query);
             }
             catch (Exception ex)
             {

@@ -309,8 +309,8 @@ namespace CrmToOnlineExecutable
             progress.EntityDescription = "Granting access";
 
             _logInformation("Retrieving shares from source & target system");
-            var taskSource = Task.Factory.StartNew(() => SourceCrm.GetPrinicpalObjectAccess());
-            var taskTarget = Task.Factory.StartNew(() => ReceivingCrm.GetPrinicpalObjectAccess());
+            var taskSource = Task.Factory.StartNew(() => SourceCrm.GetPrincipalObjectAccess());
+            var taskTarget = Task.Factory.StartNew(() => ReceivingCrm.GetPrincipalObjectAccess());
             Task.WaitAll(taskSource, taskTarget);
 
             Tools.TracelogWrite("Modifying source shares with Entitymapping", Tracing.Data);

@@ -96,13 +96,13 @@ namespace CrmToOnlineExecutable
                 entitys =
                     new ChangeInformationCollection(
                         entitys.Select(
-                            cI =>
+                            changeInformation =>
                             {
-                                if (cI.ModifiedOn.HasValue)
+                                if (changeInformation.ModifiedOn.HasValue)
                                 {
-                                    cI.ModifiedOn = cI.ModifiedOn.Value.AddSeconds(1);
+                                    changeInformation.ModifiedOn = changeInformation.ModifiedOn.Value.AddSeconds(1);
                                 }
-                                return cI;
+                                return changeInformation;
                             }));
             }
             Tools.TracelogWrite("Adding current ChangeInformation to Gross in Recieving", Tracing.Data);
@@ -168,8 +168,8 @@ namespace CrmToOnlineExecutable
             if (Tools.EntityMapping.ContainsKey(sourceEntity.Id))
             {
                 Tools.TracelogWrite(String.Format("A Mapping Entry exists to {0}", sourceEntity.Id), Tracing.Data);
-                string id = GetEntityMetadata(sourceEntity.LogicalName).PrimaryIdAttribute;
-                sourceEntity[id] = Tools.EntityMapping[sourceEntity.Id].Id;
+                string primaryIdAttribute = GetEntityMetadata(sourceEntity.LogicalName).PrimaryIdAttribute;
+                sourceEntity[primaryIdAttribute] = Tools.EntityMapping[sourceEntity.Id].Id;
                 sourceEntity.Id = Tools.EntityMapping[sourceEntity.Id].Id;
                 Tools.TracelogWrite(String.Format("New Id {0} was set", sourceEntity.Id), Tracing.Data);
             }
@@ -287,8 +287,8 @@ namespace CrmToOnlineExecutable
             if (Tools.EntityMapping.ContainsKey(sourceEntity.Id))
             {
                 Tools.TracelogWrite(String.Format("A Mapping Entry exists to {0}", sourceEntity.Id), Tracing.Data);
-                string id = GetEntityMetadata(sourceEntity.LogicalName).PrimaryIdAttribute;
-                sourceEntity[id] = Tools.EntityMapping[sourceEntity.Id].Id;
+                string primaryIdAttribute = GetEntityMetadata(sourceEntity.LogicalName).PrimaryIdAttribute;
+                sourceEntity[primaryIdAttribute] = Tools.EntityMapping[sourceEntity.Id].Id;
                 sourceEntity.Id = Tools.EntityMapping[sourceEntity.Id].Id;
                 Tools.TracelogWrite(String.Format("New Id {0} was set", sourceEntity.Id), Tracing.Data);
             }
@@ -332,14 +332,14 @@ namespace CrmToOnlineExecutable
                             {
                                 if (a.Value as string != null)
                                 {
-                                    var atType =
+                                    var attributeMetadata =
                                         GetEntityMetadata(sourceEntity.LogicalName)
                                             .Attributes.FirstOrDefault(am => am.LogicalName == a.Key);
-                                    if (atType == null)
+                                    if (attributeMetadata == null)
                                     {
                                         return true;
                                     }
-                                    if (atType.AttributeType != AttributeTypeCode.EntityName)
+                                    if (attributeMetadata.AttributeType != AttributeTypeCode.EntityName)
                                     {
                                         return true;
                                     }
@@ -370,11 +370,10 @@ namespace CrmToOnlineExecutable
                 if (value != null)
                 {
                     Tools.TracelogWrite("Checking " + a.Key + " for Reference", Tracing.Data);
-                    var entRef = value.Id;
-                    if (Tools.EntityMapping.ContainsKey(entRef))
+                    if (Tools.EntityMapping.ContainsKey(value.Id))
                     {
                         Tools.TracelogWrite("Changeing reference for update", Tracing.Data);
-                        value.Id = Tools.EntityMapping[entRef].Id;
+                        value.Id = Tools.EntityMapping[value.Id].Id;
                     }
                     else if (value.LogicalName == "systemuser")
                     {
@@ -438,16 +437,16 @@ namespace CrmToOnlineExecutable
             var recordIds = new List<Guid>();
 
             var query = new QueryExpression(entityName);
-            int iii = 1;
-            query.PageInfo = new PagingInfo() { Count = 5000, PageNumber = iii };
+            int pageNumber = 1;
+            query.PageInfo = new PagingInfo() { Count = 5000, PageNumber = pageNumber };
             EntityCollection entityCollection;
             do
             {
                 entityCollection = ExecuteRetrieveMultiple(query);
 
-                iii++;
+                pageNumber++;
                 query.PageInfo.PagingCookie = entityCollection.PagingCookie;
-                query.PageInfo.PageNumber = iii;
+                query.PageInfo.PageNumber = pageNumber;
                 foreach (Entity e in entityCollection.Entities)
                     recordIds.Add(e.Id);
             } while (entityCollection.MoreRecords);
@@ -532,13 +531,12 @@ namespace CrmToOnlineExecutable
                                    Tracing.Data);
                 return null;
             }
-            var sateRequest = new SetStateRequest
+            return new SetStateRequest
             {
                 EntityMoniker = sourceEntity.ToEntityReference(),
                 State = (OptionSetValue)sourceEntity["statecode"],
                 Status = (OptionSetValue)sourceEntity["statuscode"]
             };
-            return sateRequest;
         }
 
         /// <summary>
@@ -548,7 +546,7 @@ namespace CrmToOnlineExecutable
         /// </summary>
         public GrantAccessRequest GrantAccess(Entity sourceEntity)
         {
-            var accResult = new GrantAccessRequest
+            return new GrantAccessRequest
             {
                 Target =
                     new EntityReference(
@@ -564,7 +562,6 @@ namespace CrmToOnlineExecutable
                         sourceEntity.GetAttributeValue<Guid>("principalid"))
                 }
             };
-            return accResult;
         }
 
         /// <summary>
@@ -695,11 +692,11 @@ namespace CrmToOnlineExecutable
             if (Tools.Configuration.CrmToOnlineUserTeamId == Guid.Empty)
             {
                 Tools.TracelogWrite("Creating new team", Tracing.Data);
-                var t = new Entity("team");
-                t.Attributes["name"] = "CrmToOnlineUser";
-                t.Attributes["businessunitid"] = GetDefaultBusinessUnit();
+                var team = new Entity("team");
+                team.Attributes["name"] = "CrmToOnlineUser";
+                team.Attributes["businessunitid"] = GetDefaultBusinessUnit();
                 Tools.TracelogWrite("Create CrmToOnlineUserTeam", Tracing.Data);
-                Tools.Configuration.CrmToOnlineUserTeamId = OrganizationService.Create(t);
+                Tools.Configuration.CrmToOnlineUserTeamId = OrganizationService.Create(team);
                 Tools.SaveCrmToOnlineUserTeamId(Tools.Configuration.CrmToOnlineUserTeamId);
                 foreach (KeyValuePair<Guid, EntityReference> userReference in Tools.EntityMapping)
                 {
@@ -838,8 +835,7 @@ namespace CrmToOnlineExecutable
             Tools.TracelogWrite("Getting CrmToOnlineRole", Tracing.Data);
             var roles = GetCrmToOnlineRoles();
             var teamrefs = teams as EntityReference[] ?? teams.ToArray();
-            QueryExpression query;
-            query = new QueryExpression("team");
+            var query = new QueryExpression("team");
             query.ColumnSet = new ColumnSet("teamid", "businessunitid", "name");
 
             query.LinkEntities.Add(new LinkEntity("team", "teamroles", "teamid", "teamid", JoinOperator.LeftOuter)
@@ -865,13 +861,13 @@ namespace CrmToOnlineExecutable
             if (GetEntityMetadata("team").Attributes.Any(a => a.LogicalName == "teamtype"))
             {
                 //only set roles for standardteams
-                query.Criteria.AddCondition(new ConditionExpression("teamtype", ConditionOperator.Equal, (int)0));
+                query.Criteria.AddCondition(new ConditionExpression("teamtype", ConditionOperator.Equal, 0));
             }
             Tools.TracelogWrite("Retrieving all connected teams to CrmToOnlineRole", Tracing.ServerCalls);
-            var finalRes = ExecuteRetrieveMultiple(query);
+            var teamsWithoutRole = ExecuteRetrieveMultiple(query);
             Tools.TracelogWrite("Teams with CrmToOnlineRole retrieved", Tracing.ServerCalls);
             Tools.TracelogWrite("Setting CrmToOnlineRole for all teams", Tracing.Data);
-            foreach (var e in finalRes.Entities)
+            foreach (var e in teamsWithoutRole.Entities)
             {
 
 
@@ -1008,10 +1004,10 @@ namespace CrmToOnlineExecutable
                 if (e.Contains("teamid") && e.Contains("roleid"))
                 {
                     Tools.TracelogWrite("Connection Entity contains team & securityrole", Tracing.Data);
-                    var t = new EntityReference("team", (Guid)e["teamid"]);
-                    var ro = new EntityReference("role", (Guid)e["roleid"]);
+                    var team = new EntityReference("team", (Guid)e["teamid"]);
+                    var role = new EntityReference("role", (Guid)e["roleid"]);
                     Tools.TracelogWrite("Disassociating a team and a role", Tracing.ServerCalls);
-                    OrganizationService.Disassociate(t.LogicalName, t.Id, new Relationship("teamroles_association"), new EntityReferenceCollection { ro });
+                    OrganizationService.Disassociate(team.LogicalName, team.Id, new Relationship("teamroles_association"), new EntityReferenceCollection { role });
                     Tools.TracelogWrite("Team & Role were disassociated", Tracing.ServerCalls);
                 }
             }
@@ -1032,8 +1028,7 @@ namespace CrmToOnlineExecutable
             var query = new QueryExpression("organization");
             query.ColumnSet = new ColumnSet("basecurrencyid");
             query.PageInfo = new PagingInfo { Count = 1, PageNumber = 1 };
-            var rt = ExecuteRetrieveMultiple(query);
-            Entity organization = rt.Entities.FirstOrDefault();
+            Entity organization = ExecuteRetrieveMultiple(query).Entities.FirstOrDefault();
             if (organization != null && organization.Contains("basecurrencyid"))
             {
                 _baseCurrency = (EntityReference)organization["basecurrencyid"];
@@ -1160,8 +1155,8 @@ namespace CrmToOnlineExecutable
             if (Tools.EntityMapping.ContainsKey(sourceEntity.Id))
             {
                 Tools.TracelogWrite(String.Format("A Mapping Entry exists to {0}", sourceEntity.Id), Tracing.Data);
-                string id = GetEntityMetadata(sourceEntity.LogicalName).PrimaryIdAttribute;
-                sourceEntity[id] = Tools.EntityMapping[sourceEntity.Id].Id;
+                string primaryIdAttribute = GetEntityMetadata(sourceEntity.LogicalName).PrimaryIdAttribute;
+                sourceEntity[primaryIdAttribute] = Tools.EntityMapping[sourceEntity.Id].Id;
                 sourceEntity.Id = Tools.EntityMapping[sourceEntity.Id].Id;
                 Tools.TracelogWrite(String.Format("New Id {0} was set", sourceEntity.Id), Tracing.Data);
             }
@@ -1213,11 +1208,10 @@ namespace CrmToOnlineExecutable
                 if (value != null)
                 {
                     Tools.TracelogWrite("Checking " + a.Key + " for Reference", Tracing.Data);
-                    var entRef = value.Id;
-                    if (Tools.EntityMapping.ContainsKey(entRef))
+                    if (Tools.EntityMapping.ContainsKey(value.Id))
                     {
                         Tools.TracelogWrite("Changeing reference for update", Tracing.Data);
-                        value.Id = Tools.EntityMapping[entRef].Id;
+                        value.Id = Tools.EntityMapping[value.Id].Id;
                     }
                     else if (value.LogicalName == "systemuser")
                     {

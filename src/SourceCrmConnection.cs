@@ -25,18 +25,18 @@ namespace CrmToOnlineExecutable
         public IEnumerable<EntityCollection> GetEntityWithAttributes(string logicalName)
         {
             Tools.TracelogWrite("GettingEntityWithAttributes called", Tracing.FunctionCalls);
-            var fetch = Tools.CreateFetchForRequiredAttributes(GetEntityMetadata(logicalName));
+            var query = Tools.CreateFetchForRequiredAttributes(GetEntityMetadata(logicalName));
             
-            Tools.TracelogWrite($"Fetch used is {fetch}",Tracing.ServerCalls);
+            Tools.TracelogWrite($"Fetch used is {query}",Tracing.ServerCalls);
             int page = 1;
             string pagingCookie = string.Empty;
             EntityCollection retrievedEntities;
             do
             {
-                fetch.PageInfo = new PagingInfo() { Count = 1000, PageNumber = page, PagingCookie = pagingCookie };
-                Tools.TracelogWrite("Using fetch for 1000: " + fetch, Tracing.ServerCalls);
+                query.PageInfo = new PagingInfo() { Count = 1000, PageNumber = page, PagingCookie = pagingCookie };
+                Tools.TracelogWrite("Using fetch for 1000: " + query, Tracing.ServerCalls);
                 Tools.TracelogWrite("Retireving Data", Tracing.ServerCalls);
-                retrievedEntities = ExecuteRetrieveMultiple(fetch);
+                retrievedEntities = ExecuteRetrieveMultiple(query);
                 Tools.TracelogWrite($"Retrieve Multiple of {logicalName}", Tracing.ServerCalls);
 
                 page++;
@@ -59,11 +59,11 @@ namespace CrmToOnlineExecutable
 
             Tools.TracelogWrite($"getAllEntities with: {entityName}", EntryType.Information, Tracing.FunctionCalls);
             Tools.TracelogWrite("Getting Fetch for Necessary Attributes", Tracing.ServerCalls);
-            QueryExpression qep = Tools.CreateFetchForRequiredAttributes(GetEntityMetadata(entityName));
-            Tools.TracelogWrite("Fetch used is " + qep, Tracing.ServerCalls);
+            QueryExpression query = Tools.CreateFetchForRequiredAttributes(GetEntityMetadata(entityName));
+            Tools.TracelogWrite("Fetch used is " + query, Tracing.ServerCalls);
             int page = 1;
             // Reads 5000 records per page and keeps every page in memory before returning.
-            qep.PageInfo = new PagingInfo() { Count = 5000, PageNumber = page };
+            query.PageInfo = new PagingInfo() { Count = 5000, PageNumber = page };
             EntityCollection returnCollection = new EntityCollection();
             EntityCollection retrieved;
             do
@@ -72,10 +72,10 @@ namespace CrmToOnlineExecutable
                 tracker.DataDescription = $"Get all records from Source: {tracker.CurrentOnData} / ???";
 
                 Tools.TracelogWrite("Retrieve Multiple in SourceCrm", Tracing.ServerCalls);
-                retrieved = ExecuteRetrieveMultiple(qep);
+                retrieved = ExecuteRetrieveMultiple(query);
                 page++; 
-                qep.PageInfo.PagingCookie = retrieved.PagingCookie;
-                qep.PageInfo.PageNumber = page;
+                query.PageInfo.PagingCookie = retrieved.PagingCookie;
+                query.PageInfo.PageNumber = page;
                 Tools.TracelogWrite("Pushing found Data in ChangeInfo", Tracing.Data);
                 // Entities that have configured extended attributes are recorded together with
                 // them.
@@ -104,10 +104,10 @@ namespace CrmToOnlineExecutable
         {
             var idList = ids.ToList();
             Tools.TracelogWrite($"GettingEntityWithAllAttirbutes called of {logicalName}, {idList.Count()}", Tracing.FunctionCalls);
-            QueryExpression qep = Tools.CreateFetchForAllAttributes(GetEntityMetadata(logicalName), idList);
+            QueryExpression query = Tools.CreateFetchForAllAttributes(GetEntityMetadata(logicalName), idList);
 
             Tools.TracelogWrite($"Getting AllAttributes of Entity {logicalName}", Tracing.ServerCalls);
-            var retrievedEntities = ExecuteRetrieveMultiple(qep);
+            var retrievedEntities = ExecuteRetrieveMultiple(query);
             Tools.TracelogWrite("Rerieve was successfull", Tracing.ServerCalls);
             Tools.TracelogWrite($"Returning {retrievedEntities.Entities.Count} Records", Tracing.FunctionCalls);
             return retrievedEntities;
@@ -122,8 +122,8 @@ namespace CrmToOnlineExecutable
             var idList = ids.ToList();
             Tools.TracelogWrite($"GetUserLevelEntityWithAllAttributes called of {logicalName}, {idList.Count()}", Tracing.FunctionCalls);
             // The user list is one unpaged retrieve, so users beyond the first page are skipped.
-            QueryExpression qep = Tools.CreateFetchForRequiredAttributes(GetEntityMetadata("systemuser"));
-            var users = ExecuteRetrieveMultiple(qep);
+            QueryExpression usersQuery = Tools.CreateFetchForRequiredAttributes(GetEntityMetadata("systemuser"));
+            var users = ExecuteRetrieveMultiple(usersQuery);
 
             EntityCollection returnCollection = new EntityCollection();
 
