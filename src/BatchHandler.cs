@@ -44,13 +44,13 @@ namespace CrmToOnlineExecutable
 			get { return _organizationRequests.Count; }
 		}
 
-		public BatchHandler(IOrganizationService service, Tools oTools)
-			: this(service, oTools, oTools.Configuration.BatchSize)
+		public BatchHandler(IOrganizationService service, Tools tools)
+			: this(service, tools, tools.Configuration.BatchSize)
 		{ }
 
-		public BatchHandler(IOrganizationService service, Tools oTools, int batchSize)
+		public BatchHandler(IOrganizationService service, Tools tools, int batchSize)
 		{
-			Tools = oTools;
+			Tools = tools;
 			_service = service;
 			BatchSize = batchSize;
 		}
@@ -230,9 +230,8 @@ namespace CrmToOnlineExecutable
 									{
 										continue;
 									}
-									Guid tmpEntityId = tmpEntity.Id;
 									//Entity id is single. Change record by removing field 'messageid'. Then update.
-									if (tmpId == tmpEntityId)
+									if (tmpId == tmpEntity.Id)
 									{
 										if (tmpEntity.Contains("messageid"))
 										{

@@ -19,7 +19,7 @@ namespace CrmToOnlineExecutable
         {
             try
             {
-                // Runs on the Tools instance that exists before this call; line 27 then replaces
+                // Runs on the Tools instance that exists before this call; the assignment below then replaces
                 // it with one built from the freshly loaded configuration.
                 Tools.CreateDirectories();
                 _logInformation("Loading Configuration");
@@ -149,12 +149,12 @@ namespace CrmToOnlineExecutable
                             tracker.DataDescription = $"Attachments: {inc} / {tracker.TotalOnData}";
                         }
 
-                        var a = entity.Attributes.Count;
+                        var attributeCount = entity.Attributes.Count;
                         var filteredEntity = FilterEntityReference(entity);
                         // FilterEntityReference dropping any attribute means a required value
                         // would be missing. In that case the record is skipped, not created with a
                         // partial set of attributes.
-                        if (a == filteredEntity.Attributes.Count)
+                        if (attributeCount == filteredEntity.Attributes.Count)
                         {
                             batcher.Add(ReceivingCrm.CreateRecord(filteredEntity));
                         }
@@ -287,8 +287,8 @@ namespace CrmToOnlineExecutable
                 tracker.CurrentOnEntity = 1;
                 Tools.TracelogWrite("Retrieving User from Source", Tracing.Data);
                 // The total grows by 5000 for each page that reports more records, so it is an
-                // estimate while paging. It is reset to the real count at line 268.
-                var sourceUser = SourceCrm.GetEntityAllAttributes("systemuser").ForEach(e =>
+                // estimate while paging. It is reset to the real count below.
+                var sourceUsers = SourceCrm.GetEntityAllAttributes("systemuser").ForEach(e =>
                     {
                         // The count is captured before the page's entities are added, so
                         // CurrentOnData accumulates across pages.
@@ -298,21 +298,21 @@ namespace CrmToOnlineExecutable
                         tracker.DataDescription = $"Retrieving data from Source {tracker.CurrentOnData} / {tracker.TotalOnData}";
                     })
                     .SelectMany(e => e.Entities).ToList();
-                Tools.TracelogWrite($"Got {sourceUser.Count} User", Tracing.Data);
+                Tools.TracelogWrite($"Got {sourceUsers.Count} User", Tracing.Data);
 
                 _logInformation("Updating Systemuser");
                 Tools.TracelogWrite("Updating User", Tracing.Data);
                 modifiedDateCounter = 0;
-                tracker.TotalOnData = sourceUser.Count;
+                tracker.TotalOnData = sourceUsers.Count;
                 tracker.DataDescription = $"Updating Systemuser {tracker.CurrentOnData} / {tracker.TotalOnData}";
-                foreach (var su in sourceUser)
+                foreach (var sourceUser in sourceUsers)
                 {
-                    Tools.TracelogWrite($"Updating User with id {su.Id}", Tracing.Data);
+                    Tools.TracelogWrite($"Updating User with id {sourceUser.Id}", Tracing.Data);
                     try
                     {
                         // Each update is executed directly instead of through userBatcher. The
                         // catch around it keeps one failing user from stopping the rest.
-                        ReceivingCrm.OrganizationService.Execute(ReceivingCrm.UpdateRecord(FilterEntityReference(su)));
+                        ReceivingCrm.OrganizationService.Execute(ReceivingCrm.UpdateRecord(FilterEntityReference(sourceUser)));
                     }
                     catch (Exception ex)
                     {

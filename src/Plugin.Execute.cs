@@ -490,10 +490,10 @@ namespace CrmToOnlineExecutable
                     }
                 };
 
-                var query = crmCon.ExecuteRetrieveMultiple(steps);
+                var adminRoles = crmCon.ExecuteRetrieveMultiple(steps);
 
                 //check if role exists
-                if (query.Entities.Count > 0)
+                if (adminRoles.Entities.Count > 0)
                 {
                     //query related systemuser
                     steps = new QueryExpression("systemuser")
@@ -512,7 +512,7 @@ namespace CrmToOnlineExecutable
                                 {
                                     Conditions =
                                     {
-                                        new ConditionExpression("roleid", ConditionOperator.In, query.Entities.Select(r => r.Id.ToString()).ToArray())
+                                        new ConditionExpression("roleid", ConditionOperator.In, adminRoles.Entities.Select(r => r.Id.ToString()).ToArray())
                                     }
                                 }
                             }
@@ -593,7 +593,7 @@ namespace CrmToOnlineExecutable
             {
 
                 //retrieve all users
-                var users = new QueryExpression("systemuser")
+                var query = new QueryExpression("systemuser")
                 {
                     ColumnSet = new ColumnSet("fullname", "lastname", "domainname", "accessmode", "isdisabled"),
                     Criteria = new FilterExpression(LogicalOperator.And)
@@ -621,12 +621,12 @@ namespace CrmToOnlineExecutable
                 };
 
                 // With an empty mapping, only the caller is checked.
-                var query = service.RetrieveMultiple(users);
+                var invalidUsers = service.RetrieveMultiple(query);
 
                 //check if any users with access mode read were found or disabled
-                if (query.Entities.Count > 0)
+                if (invalidUsers.Entities.Count > 0)
                 {
-                    foreach (var u in query.Entities)
+                    foreach (var u in invalidUsers.Entities)
                     {
                         Tools.TracelogWrite($"Access mode of systemuser {u["fullname"]} with id {u["systemuserid"]} is not Read-Write or disabled", EntryType.Error, Tracing.Data);
                         _logError($"Access mode of systemuser {u["fullname"]} with id {u["systemuserid"]} is not Read-Write or disabled");

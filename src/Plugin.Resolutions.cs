@@ -2,14 +2,9 @@ namespace CrmToOnlineExecutable
 {
     using System;
     using System.Linq;
-    using G = System.Collections.Generic;
-    using MSG = Microsoft.Xrm.Sdk.Messages;
-    using MD = Microsoft.Xrm.Sdk.Metadata;
-    using MQ = Microsoft.Xrm.Sdk.Query;
-    using CE = ClassExtensions;
-    using Sm = Microsoft.Xrm.Sdk;
-    using static ClassExtensions;
-    using CrmToOnlineExecutable;
+    using Microsoft.Xrm.Sdk;
+    using Microsoft.Xrm.Sdk.Messages;
+    using Microsoft.Xrm.Sdk.Metadata;
 
 
 
@@ -92,7 +87,7 @@ namespace CrmToOnlineExecutable
                     // Sorting by modifiedon ascending replays the state changes in their original
                     // order, so the last close applied to a parent decides its final state. A
                     // record without modifiedon throws here.
-                    sourceEntities.Sort((Sm.Entity a, Sm.Entity b) => ((DateTime)a["modifiedon"]).CompareTo((DateTime)b["modifiedon"]));
+                    sourceEntities.Sort((a, b) => ((DateTime)a["modifiedon"]).CompareTo((DateTime)b["modifiedon"]));
 
                     Tools.TracelogWrite("Entities were sorted", Tracing.Data);
 
@@ -125,9 +120,9 @@ namespace CrmToOnlineExecutable
 
                         // A close is only replayed when its parent was migrated and recorded in
                         // ChangeInformation. Otherwise it is logged as an error below.
-                        if(sourceEntity.Contains($"{close.KeyEntity}id") && SourceCrm.ChangeInformation.Contains( ((Sm.EntityReference)sourceEntity[$"{close.KeyEntity}id"]).Id) )
+                        if(sourceEntity.Contains($"{close.KeyEntity}id") && SourceCrm.ChangeInformation.Contains( ((EntityReference)sourceEntity[$"{close.KeyEntity}id"]).Id) )
                         {
-                            keyEntity = SourceCrm.ChangeInformation[((Sm.EntityReference)sourceEntity[$"{close.KeyEntity}id"]).Id];
+                            keyEntity = SourceCrm.ChangeInformation[((EntityReference)sourceEntity[$"{close.KeyEntity}id"]).Id];
                         }
 
 
@@ -151,18 +146,18 @@ namespace CrmToOnlineExecutable
                                         // Status value 3 on a close record is treated as canceled.
                                         // Such a close still has to be created, so the parent is
                                         // closed and then moved back to its current state.
-                                        if (((Sm.OptionSetValue)sourceEntity["statuscode"]).Value == 3)
+                                        if (((OptionSetValue)sourceEntity["statuscode"]).Value == 3)
                                         {
                                             //Resolution is already set as canceled -> close the case and set it back to its state
                                             Tools.TracelogWrite($"Resulution is canceled, closing underlying incdient and reopening", Tracing.Data);
-                                            var stateMetadataTarget = (MD.StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
+                                            var stateMetadataTarget = (StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
                                             // The parent's current status is mapped to its state
                                             // through the target metadata. An unknown status gives
                                             // state 0, which means active.
-                                            var attributeState = ((MD.StatusOptionMetadata)stateMetadataTarget?.OptionSet.Options.FirstOrDefault((MD.OptionMetadata o) => o.Value == keyEntity.Status.Value))?.State;
+                                            var attributeState = ((StatusOptionMetadata)stateMetadataTarget?.OptionSet.Options.FirstOrDefault(o => o.Value == keyEntity.Status.Value))?.State;
                                             int targetEndState = (attributeState == null) ? 0 : (int)attributeState;
 
-                                            var updateTrigger = new Sm.Entity("incident")
+                                            var updateTrigger = new Entity("incident")
                                             {
                                                 Id = keyEntity.ItemReference.Id
                                             };
@@ -170,35 +165,35 @@ namespace CrmToOnlineExecutable
                                             // The parent is closed with fixed status 5 so that the
                                             // canceled resolution can be created. The update below
                                             // reopens it.
-                                            batcher.Add(ReceivingCrm.CloseIncident(sourceEntity, new Sm.OptionSetValue(5)));
+                                            batcher.Add(ReceivingCrm.CloseIncident(sourceEntity, new OptionSetValue(5)));
                                             Tools.TracelogWrite("Incident was closed", Tracing.Data);
 
 
                                             //if we add additional state itmes, ensure that triggers are fired
                                             if (targetEndState > 0)
                                             {
-                                                updateTrigger["statecode"] = new Sm.OptionSetValue(0);
-                                                updateTrigger["statuscode"] = new Sm.OptionSetValue(1);
+                                                updateTrigger["statecode"] = new OptionSetValue(0);
+                                                updateTrigger["statuscode"] = new OptionSetValue(1);
                                             }
                                             else
                                             {
-                                                updateTrigger["statecode"] = new Sm.OptionSetValue(targetEndState);
+                                                updateTrigger["statecode"] = new OptionSetValue(targetEndState);
                                                 updateTrigger["statuscode"] = keyEntity.Status;
                                             }
 
-                                            batcher.Add(new MSG.UpdateRequest() { Target = updateTrigger });
+                                            batcher.Add(new UpdateRequest() { Target = updateTrigger });
 
                                             // After a reopen, the parent is moved to its final
                                             // state only when no later close for any parent is
                                             // non-canceled. Example: final state 2, with only
                                             // canceled closes after this one, sends one more
                                             // update with state 2 and the saved status.
-                                            if (targetEndState > 1 && sourceEntities.After(sourceEntity).Any(e => ((Sm.OptionSetValue)e["statuscode"]).Value != 3) == false)
+                                            if (targetEndState > 1 && sourceEntities.After(sourceEntity).Any(e => ((OptionSetValue)e["statuscode"]).Value != 3) == false)
                                             {
                                                 Tools.TracelogWrite($"Incident with id {keyEntity.ItemReference.Id} will be canceled to fullfil", Tracing.Data);
 
-                                                var entity = new Sm.Entity("incident") { Id = keyEntity.ItemReference.Id, ["statecode"] = new Sm.OptionSetValue(targetEndState), ["statuscode"] = keyEntity.Status };
-                                                batcher.Add(new MSG.UpdateRequest() { Target = entity });
+                                                var entity = new Entity("incident") { Id = keyEntity.ItemReference.Id, ["statecode"] = new OptionSetValue(targetEndState), ["statuscode"] = keyEntity.Status };
+                                                batcher.Add(new UpdateRequest() { Target = entity });
                                             }
 
                                             Tools.TracelogWrite("Incident was reopened", Tracing.Data);
@@ -213,35 +208,35 @@ namespace CrmToOnlineExecutable
                                     case "opportunity":
                                         // A canceled opportunity close follows the same idea: lose
                                         // the opportunity with status 4, then reopen it.
-                                        if (((Sm.OptionSetValue)sourceEntity["statuscode"]).Value == 3)
+                                        if (((OptionSetValue)sourceEntity["statuscode"]).Value == 3)
                                         {
                                             Tools.TracelogWrite($"Close was canceled, closing underlying opportunity and reopening", Tracing.Data);
 
-                                            batcher.Add(ReceivingCrm.LoseOpportunity(sourceEntity, new Sm.OptionSetValue(4)));
+                                            batcher.Add(ReceivingCrm.LoseOpportunity(sourceEntity, new OptionSetValue(4)));
 
-                                            var entity = new Sm.Entity(close.KeyEntity) { Id = keyEntity.ItemReference.Id };
+                                            var entity = new Entity(close.KeyEntity) { Id = keyEntity.ItemReference.Id };
 
-                                            var stateMetadataTarget = (MD.StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
-                                            var attributeState = ((MD.StatusOptionMetadata)stateMetadataTarget?.OptionSet.Options.FirstOrDefault((MD.OptionMetadata o) => o.Value == keyEntity.Status.Value))?.State;
+                                            var stateMetadataTarget = (StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
+                                            var attributeState = ((StatusOptionMetadata)stateMetadataTarget?.OptionSet.Options.FirstOrDefault(o => o.Value == keyEntity.Status.Value))?.State;
                                             int targetEndState = (attributeState == null) ? 0 : (int)attributeState;
 
                                             if (targetEndState > 0)
                                             {
-                                                entity["statecode"] = new Sm.OptionSetValue(0);
-                                                entity["statuscode"] = new Sm.OptionSetValue(1);
+                                                entity["statecode"] = new OptionSetValue(0);
+                                                entity["statuscode"] = new OptionSetValue(1);
                                             }
                                             else
                                             {
-                                                entity["statecode"] = new Sm.OptionSetValue(targetEndState);
+                                                entity["statecode"] = new OptionSetValue(targetEndState);
                                                 entity["statuscode"] = keyEntity.Status;
                                             }
 
-                                            batcher.Add(new MSG.UpdateRequest() { Target = entity });
+                                            batcher.Add(new UpdateRequest() { Target = entity });
                                         }
                                         else
                                         {
-                                            var stateMetadataTarget = (MD.StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
-                                            var attributeState = ((MD.StatusOptionMetadata)stateMetadataTarget?.OptionSet.Options.FirstOrDefault((MD.OptionMetadata o) => o.Value == keyEntity.Status.Value))?.State;
+                                            var stateMetadataTarget = (StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
+                                            var attributeState = ((StatusOptionMetadata)stateMetadataTarget?.OptionSet.Options.FirstOrDefault(o => o.Value == keyEntity.Status.Value))?.State;
 
                                             int targetEndState = (attributeState == null) ? 0 : (int)attributeState;
 
@@ -262,8 +257,8 @@ namespace CrmToOnlineExecutable
                                         break;
 
                                     case "quote":
-                                        var stateMetadataTargetQuote = (MD.StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
-                                        var attributeStateQuote = ((MD.StatusOptionMetadata)stateMetadataTargetQuote?.OptionSet.Options.FirstOrDefault((MD.OptionMetadata o) => o.Value == keyEntity.Status.Value))?.State;
+                                        var stateMetadataTargetQuote = (StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
+                                        var attributeStateQuote = ((StatusOptionMetadata)stateMetadataTargetQuote?.OptionSet.Options.FirstOrDefault(o => o.Value == keyEntity.Status.Value))?.State;
 
                                         int targetEndStateQuote = (attributeStateQuote == null) ? 0 : (int)attributeStateQuote;
 
@@ -273,9 +268,9 @@ namespace CrmToOnlineExecutable
                                         if (targetEndStateQuote > 1)
                                         {
                                             //to be able to send quote as won it must be sent and activated first
-                                            var quoteToSend = new Sm.Entity(close.KeyEntity) { Id = keyEntity.ItemReference.Id, ["statecode"] = new Sm.OptionSetValue(1), ["statuscode"] = new Sm.OptionSetValue(3) };
+                                            var quoteToSend = new Entity(close.KeyEntity) { Id = keyEntity.ItemReference.Id, ["statecode"] = new OptionSetValue(1), ["statuscode"] = new OptionSetValue(3) };
 
-                                            batcher.Add(new MSG.UpdateRequest() { Target = quoteToSend });
+                                            batcher.Add(new UpdateRequest() { Target = quoteToSend });
                                         }
 
                                         switch (targetEndStateQuote)
@@ -302,20 +297,20 @@ namespace CrmToOnlineExecutable
                                         break;
 
                                     case "salesorder":
-                                        var stateMetadataTargetSO = (MD.StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
-                                        var attributeStateSo = ((MD.StatusOptionMetadata)stateMetadataTargetSO?.OptionSet.Options.FirstOrDefault((MD.OptionMetadata o) => o.Value == keyEntity.Status.Value))?.State;
+                                        var stateMetadataTargetSO = (StatusAttributeMetadata)ReceivingCrm.GetEntityMetadata(close.KeyEntity).Attributes.FirstOrDefault(o => o.LogicalName == "statuscode");
+                                        var attributeStateSo = ((StatusOptionMetadata)stateMetadataTargetSO?.OptionSet.Options.FirstOrDefault(o => o.Value == keyEntity.Status.Value))?.State;
                                         int targetEndStateSo = (attributeStateSo == null) ? 0 : (int)attributeStateSo;
 
 
                                         // If a later source close (for any order) has status
                                         // 100001, this close is replayed as a fulfill with status
                                         // 100002 instead of using the order's final state.
-                                        if (sourceEntities.After(sourceEntity).Any(e => ((Sm.OptionSetValue)e["statuscode"]).Value == 100001))
+                                        if (sourceEntities.After(sourceEntity).Any(e => ((OptionSetValue)e["statuscode"]).Value == 100001))
                                         {
                                             //100001 = "Fulfilled"
 
                                             Tools.TracelogWrite($"Order will be fullfilled before being cancelled", Tracing.Data);
-                                            batcher.Add( ReceivingCrm.FulfillSalesOrder(sourceEntity, new Sm.OptionSetValue(100002)) );
+                                            batcher.Add( ReceivingCrm.FulfillSalesOrder(sourceEntity, new OptionSetValue(100002)) );
                                         }
                                         else
                                         {
@@ -406,7 +401,7 @@ namespace CrmToOnlineExecutable
                             tracker.DataDescription = $"Modifying canceled {close.Close}s: {tracker.CurrentOnData} / {tracker.TotalOnData}";
 
                             //the modifiedon for the canceled close activities, was touched again
-                            var resolution = sourceEntities.FirstOrDefault(e => e.GetAttributeValue<DateTime>("createdon") == targetResolution.GetAttributeValue<DateTime>("createdon") && e.GetAttributeValue<Sm.EntityReference>(lookUpAttributeName)?.Id == targetResolution.GetAttributeValue<Sm.EntityReference>(lookUpAttributeName)?.Id);
+                            var resolution = sourceEntities.FirstOrDefault(e => e.GetAttributeValue<DateTime>("createdon") == targetResolution.GetAttributeValue<DateTime>("createdon") && e.GetAttributeValue<EntityReference>(lookUpAttributeName)?.Id == targetResolution.GetAttributeValue<EntityReference>(lookUpAttributeName)?.Id);
 
                             if (resolution == null)
                             {
@@ -422,7 +417,7 @@ namespace CrmToOnlineExecutable
                                 tracker.CurrentOnData++;
                                 continue;
                             }
-                            var updateModifiedInformation = new Sm.Entity(targetResolution.LogicalName)
+                            var updateModifiedInformation = new Entity(targetResolution.LogicalName)
                             {
                                 Id = targetResolution.Id,
                                 ["modifiedon"] = resolution["modifiedon"],
@@ -430,7 +425,7 @@ namespace CrmToOnlineExecutable
                             // The source modifier is handed over as it stands: TouchModifiedFields
                             // replaces a mapped id, leaves out an unmapped system user so that the
                             // target keeps its own value, and copies other types such as a team.
-                            updateModifiedInformation["modifiedby"] = resolution.GetAttributeValue<Sm.EntityReference>("modifiedby");
+                            updateModifiedInformation["modifiedby"] = resolution.GetAttributeValue<EntityReference>("modifiedby");
 
                             batcher.Add(ReceivingCrm.TouchModifiedFields(new ChangeInformation(updateModifiedInformation, new string[] { "modifiedon", "modifiedby" }), "owneridtype", null));
                             tracker.CurrentOnData++;
