@@ -217,7 +217,7 @@ namespace CrmToOnlineExecutable
 							responseErrors.Fault.ErrorCode == -2147220937)
 						{
 							Tools.TracelogWrite("Entity is email (Guid: " + responseErrors.ItemReference.Id + ") and Error is: " + responseErrors.Fault.Message, Tracing.ServerCalls);
-							Guid tmpId = responseErrors.ItemReference.Id;
+							Guid emailId = responseErrors.ItemReference.Id;
 
 							// The flag allows one retry pass per outer call; it is reset at the
 							// end of ExecuteBatch.
@@ -226,23 +226,23 @@ namespace CrmToOnlineExecutable
 								foreach (OrganizationRequest request in requestWithResults.Requests)
 								{
 									// Requests without an Entity target (e.g. SetStateRequest) are skipped.
-									if (!(request.Parameters.Contains("Target") && request.Parameters["Target"] is Entity tmpEntity))
+									if (!(request.Parameters.Contains("Target") && request.Parameters["Target"] is Entity email))
 									{
 										continue;
 									}
 									//Entity id is single. Change record by removing field 'messageid'. Then update.
-									if (tmpId == tmpEntity.Id)
+									if (emailId == email.Id)
 									{
-										if (tmpEntity.Contains("messageid"))
+										if (email.Contains("messageid"))
 										{
 											Tools.TracelogWrite("Field 'messageid' found. Field will be removed.", Tracing.ServerCalls);
 											// Removing messageid lets the e-mail be resent without
 											// the value behind the duplicate fault.
-											tmpEntity.Attributes.Remove("messageid");
+											email.Attributes.Remove("messageid");
 
 											retry = true;
 
-											request.Parameters["Target"] = tmpEntity;
+											request.Parameters["Target"] = email;
 											_organizationRequests.Add(request);
 										}
 									}

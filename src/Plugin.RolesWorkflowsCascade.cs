@@ -59,24 +59,24 @@ namespace CrmToOnlineExecutable
                 }
 
                 //*Get bu which id has to be checked
-                var bu = (EntityReference)role.ExtendedAttributes["businessunitid"];
+                var businessUnit = (EntityReference)role.ExtendedAttributes["businessunitid"];
                 // The source business unit is translated to its target id first, because the
                 // comparison below runs against target roles, whose business unit references hold
                 // target ids.
-                if (Tools.EntityMapping.ContainsKey(bu.Id))
+                if (Tools.EntityMapping.ContainsKey(businessUnit.Id))
                 {
-                    bu = Tools.EntityMapping[bu.Id];
+                    businessUnit = Tools.EntityMapping[businessUnit.Id];
                 }
 
                 //* Check if there is a role in target with the same name in the bu
-                var changeFound = targetRoles.FirstOrDefault(
+                var targetRole = targetRoles.FirstOrDefault(
                     (r) => r.ExtendedAttributes.ContainsKey("name") &&
                             r.ExtendedAttributes.ContainsKey("businessunitid") &&
                             r.ExtendedAttributes["name"].Equals(role.ExtendedAttributes["name"]) &&
-                            ((EntityReference)r.ExtendedAttributes["businessunitid"]).Id == bu.Id);
+                            ((EntityReference)r.ExtendedAttributes["businessunitid"]).Id == businessUnit.Id);
 
                 //*if not continue
-                if (changeFound == null || Tools.EntityMapping.ContainsKey(role.ItemReference.Id))
+                if (targetRole == null || Tools.EntityMapping.ContainsKey(role.ItemReference.Id))
                 {
                     // No target role with that name in that business unit means the entry stays
                     // unmapped; a role that is already mapped keeps its mapping.
@@ -85,7 +85,7 @@ namespace CrmToOnlineExecutable
 
                 //* Add to list
                 Tools.TracelogWrite("Role will be added to EntityMapping", Tracing.Data);
-                Tools.EntityMapping[role.ItemReference.Id] = changeFound.ItemReference;
+                Tools.EntityMapping[role.ItemReference.Id] = targetRole.ItemReference;
             }
 
             _logInformation("Missing roles were added");

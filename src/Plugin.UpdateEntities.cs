@@ -147,7 +147,7 @@ namespace CrmToOnlineExecutable
 
 				Tools.TracelogWrite(progressTracker.TotalOnData + " records found in source CRM.", Tracing.Data);
 
-				var tempPartitionSize = Tools.Configuration.BatchSize;
+				var nextResetOnDataDescription = Tools.Configuration.BatchSize;
 				foreach (var partition in recordsToUpdate.Partition(Tools.Configuration.BatchSize))
 				{
 					// User-level types are read through GetUserLevelEntityWithAllAttributes and
@@ -218,13 +218,13 @@ namespace CrmToOnlineExecutable
 
 					foreach (var sourceEntity in entityCollection.Entities)
 					{
-						// tempPartitionSize steps forward by BatchSize, so the label also
+						// nextResetOnDataDescription steps forward by BatchSize, so the label also
 						// refreshes whenever the counter reaches a whole multiple of it. For
 						// example, with BatchSize 1000 that happens at 1000, 2000 and 3000.
-						if (progressTracker.CurrentOnData == tempPartitionSize)
+						if (progressTracker.CurrentOnData == nextResetOnDataDescription)
 						{
 							progressTracker.DataDescription = String.Format("{0} / {1}", progressTracker.CurrentOnData, progressTracker.TotalOnData);
-							tempPartitionSize += Tools.Configuration.BatchSize;
+							nextResetOnDataDescription += Tools.Configuration.BatchSize;
 						}
 						try
 						{

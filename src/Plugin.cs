@@ -51,31 +51,31 @@ namespace CrmToOnlineExecutable
 
             var entireSchemaDifferences = new DifferenceInformation("Organization");
 
-            foreach (var sm in sourceMetadata)
+            foreach (var sourceEntityMetadata in sourceMetadata)
             {
                 // Entities excluded in the configuration are logged and counted like the other
                 // two branches, so the counter reaches TotalOnEntity.
-                if (excludetEntitiesList.Contains(sm.LogicalName))
+                if (excludetEntitiesList.Contains(sourceEntityMetadata.LogicalName))
                 {
-                    _logInformation("CompareSchema not compared for: " + sm.SchemaName + " because is excluted in config file");
-                    Tools.TracelogWrite("CompareSchema not compared for: " + sm.SchemaName + " because is excluted in config file", Tracing.Metadata);
+                    _logInformation("CompareSchema not compared for: " + sourceEntityMetadata.SchemaName + " because is excluted in config file");
+                    Tools.TracelogWrite("CompareSchema not compared for: " + sourceEntityMetadata.SchemaName + " because is excluted in config file", Tracing.Metadata);
                     tracker.CurrentOnEntity++;
                 }
-                else if (!Tools.Entities.Contains(sm.LogicalName))
+                else if (!Tools.Entities.Contains(sourceEntityMetadata.LogicalName))
                 {
                     tracker.CurrentOnEntity++;
                 }
                 else
                 {
-                    _logInformation("Comparing information for: " + sm.SchemaName);
-                    Tools.TracelogWrite("Comparing Information for: " + sm.SchemaName, Tracing.Metadata);
-                    tracker.EntityDescription = string.Format("Checking {0}: {1} / {2}", sm.SchemaName, tracker.CurrentOnEntity,
+                    _logInformation("Comparing information for: " + sourceEntityMetadata.SchemaName);
+                    Tools.TracelogWrite("Comparing Information for: " + sourceEntityMetadata.SchemaName, Tracing.Metadata);
+                    tracker.EntityDescription = string.Format("Checking {0}: {1} / {2}", sourceEntityMetadata.SchemaName, tracker.CurrentOnEntity,
                         tracker.TotalOnEntity);
                     // Entities are matched by SchemaName, and the match is case-sensitive. When no
                     // match exists the target is null, and CompareEntity turns that into a single
                     // "not found" error for the entity.
-                    var tempTargetMetaData = targetMetadata.FirstOrDefault(t => t.SchemaName == sm.SchemaName);
-                    entireSchemaDifferences.AddChild(CompareEntity(sm, tempTargetMetaData));
+                    var targetEntityMetadata = targetMetadata.FirstOrDefault(t => t.SchemaName == sourceEntityMetadata.SchemaName);
+                    entireSchemaDifferences.AddChild(CompareEntity(sourceEntityMetadata, targetEntityMetadata));
 
                     tracker.CurrentOnEntity++;
                 }
