@@ -13,26 +13,26 @@ namespace CrmToOnlineExecutable
         public static IEnumerable<IEnumerable<T>> Partition<T>(this IEnumerable<T> source, int length)
         {
             int i = 0;
-            var l = new List<T>();
+            var partition = new List<T>();
             foreach (var item in source)
             {
                 // The counter wraps to zero after every length items, so a full list is yielded
                 // just before the next item is added.
-                if (i == 0 && l.Any())
+                if (i == 0 && partition.Any())
                 {
-                    yield return l;
-                    l = new List<T>();
+                    yield return partition;
+                    partition = new List<T>();
                 }
 
                 i += 1;
                 i %= length;
-                l.Add(item);
+                partition.Add(item);
             }
 
             // Yields the remainder; an empty source yields no lists at all.
-            if (l.Any())
+            if (partition.Any())
             {
-                yield return l;
+                yield return partition;
             }
         }
 
@@ -77,9 +77,9 @@ namespace CrmToOnlineExecutable
             return s.Select((a, i) => i % 2 == 1 ? a.ToString().ToUpperInvariant() : a.ToString().ToLowerInvariant()).Aggregate(new System.Text.StringBuilder(), (sb, a) => sb.Append(a)).ToString();
         }
 
-        public static IEnumerable<string> TrimToCore(this IEnumerable<string> T)
+        public static IEnumerable<string> TrimToCore(this IEnumerable<string> source)
         {
-            return T.Select(s => s.Trim(new[] { '\r', '\n', ' ', '\t' }));
+            return source.Select(s => s.Trim(new[] { '\r', '\n', ' ', '\t' }));
         }
     }
 }

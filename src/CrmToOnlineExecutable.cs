@@ -12,7 +12,7 @@ namespace CrmToOnlineExecutable
     /// <summary>
     /// Receives the Plugin whose run has ended.
     /// </summary>
-    public delegate void ExecutionEndedEventHandler(Plugin s);
+    public delegate void ExecutionEndedEventHandler(Plugin plugin);
 
     public delegate string GetProgressValue();
 

@@ -355,12 +355,12 @@ namespace CrmToOnlineExecutable
             lblDatasetProgress.Visible = true;
         }
 
-        public void SetReady(Plugin s)
+        public void SetReady(Plugin plugin)
         {
             if (buttonStart.InvokeRequired)
             {
                 var d = new ExecutionEndedEventHandler(SetReady);
-                this.Invoke(d, new object[] { s });
+                this.Invoke(d, new object[] { plugin });
             }
             else
             {
@@ -539,9 +539,9 @@ namespace CrmToOnlineExecutable
             }
         }
 
-        public StoppingPoint ConvertToStoppingPoint(int s)
+        public StoppingPoint ConvertToStoppingPoint(int index)
         {
-            switch (s)
+            switch (index)
             {
                 case (0): return StoppingPoint.Never;
 

@@ -137,7 +137,7 @@ namespace CrmToOnlineExecutable
         /// </summary>
         public static void CreateDirectories()
         {
-            string currentPath = System.IO.Path.GetDirectoryName( System.Reflection.Assembly.GetExecutingAssembly().Location );
+            string currentPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
             if (!Directory.Exists(currentPath + "\\Log"))
             {
@@ -249,9 +249,9 @@ namespace CrmToOnlineExecutable
         {
             string logPath = LogPath + $"\\Log - {DateTime.Now:yyyy-MM-dd_HH-mm-ss}.txt";
 
-            System.IO.File.Create(logPath).Close();
+            File.Create(logPath).Close();
 
-            var fileWriter = System.IO.File.AppendText(logPath);
+            var fileWriter = File.AppendText(logPath);
             fileWriter.AutoFlush = true;
             return new FileWriter(fileWriter, logPath);
         }
@@ -836,7 +836,7 @@ namespace CrmToOnlineExecutable
         /// </summary>
         public void SaveCrmToOnlineUserTeamId(Guid teamId)
         {
-            TracelogWrite($"SaveCrmToOnlineUserTeamId called for {"CrmToOnlineUserTeamId"}", Tracing.FunctionCalls);
+            TracelogWrite("SaveCrmToOnlineUserTeamId called for CrmToOnlineUserTeamId", Tracing.FunctionCalls);
             XDocument configXml;
 
             var exeConfigName = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "",
@@ -873,7 +873,7 @@ namespace CrmToOnlineExecutable
             }
 
             TracelogWrite("Opening FileStream for Config-xml", Tracing.FileAccess);
-            using (FileStream fs = System.IO.File.Create(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "",
+            using (FileStream fs = File.Create(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) ?? "",
                 ".\\Configuration", "configuration.xml")))
             {
                 TracelogWrite("Writing XML-Doc in File", Tracing.FileAccess);
