@@ -178,21 +178,21 @@ namespace CrmToOnlineExecutable
                 //Handle Loglevel
                 if (xmlDocument.Descendants("LogLevel").Any())
                 {
-                    int tmpInt;
-                    if (int.TryParse(xmlDocument.Descendants("LogLevel").First().Value, out tmpInt))
+                    int logLevel;
+                    if (int.TryParse(xmlDocument.Descendants("LogLevel").First().Value, out logLevel))
                     {
-                        TracelogWrite($"Loglevel was found and parsed {tmpInt}", EntryType.Information, Tracing.Configuration);
-                        LogLevel = tmpInt;
+                        TracelogWrite($"Loglevel was found and parsed {logLevel}", EntryType.Information, Tracing.Configuration);
+                        LogLevel = logLevel;
                     }
                 }
                 //Handle Tracelevel
                 if (xmlDocument.Descendants("TracingLevel").Any())
                 {
-                    Tracing tmpTr;
-                    if (Enum.TryParse(xmlDocument.Descendants("TracingLevel").First().Value, out tmpTr))
+                    Tracing tracingLevel;
+                    if (Enum.TryParse(xmlDocument.Descendants("TracingLevel").First().Value, out tracingLevel))
                     {
-                        TracelogWrite($"TracingLevel was found and parsed {tmpTr}", EntryType.Information, Tracing.Configuration);
-                        TracingLevel = tmpTr;
+                        TracelogWrite($"TracingLevel was found and parsed {tracingLevel}", EntryType.Information, Tracing.Configuration);
+                        TracingLevel = tracingLevel;
                     }
                 }
                 if (xmlDocument.Descendants("SourceCrmConnection").Any())
@@ -339,8 +339,8 @@ namespace CrmToOnlineExecutable
                 //Handle ExceptionBreak
                 if (xmlDocument.Descendants("ExceptionBreak").Any())
                 {
-                    XElement batch = xmlDocument.Descendants("ExceptionBreak").FirstOrDefault();
-                    if (batch == null || !int.TryParse(batch.Value, out ExceptionBreak))
+                    XElement exceptionBreak = xmlDocument.Descendants("ExceptionBreak").FirstOrDefault();
+                    if (exceptionBreak == null || !int.TryParse(exceptionBreak.Value, out ExceptionBreak))
                     {
                         ExceptionBreak = 6;
                         TracelogWrite(
@@ -369,8 +369,8 @@ namespace CrmToOnlineExecutable
                 //Handle DummyOutlookContact
                 if (xmlDocument.Descendants("OutlookLostContact").Any())
                 {
-                    XElement dum = xmlDocument.Descendants("OutlookLostContact").FirstOrDefault();
-                    if (dum == null || !Guid.TryParse(dum.Value, out OutlookLostContact))
+                    XElement contact = xmlDocument.Descendants("OutlookLostContact").FirstOrDefault();
+                    if (contact == null || !Guid.TryParse(contact.Value, out OutlookLostContact))
                     {
                         OutlookLostContact = Guid.Empty;
                         TracelogWrite(
@@ -432,8 +432,8 @@ namespace CrmToOnlineExecutable
                 }
                 if (xmlDocument.Descendants("DeleteStepsOnStart").Any())
                 {
-                    XElement dsonst = xmlDocument.Descendants("DeleteStepsOnStart").FirstOrDefault();
-                    if (dsonst == null || !bool.TryParse(dsonst.Value, out DeleteStepsOnStart))
+                    XElement deleteStepsOnStart = xmlDocument.Descendants("DeleteStepsOnStart").FirstOrDefault();
+                    if (deleteStepsOnStart == null || !bool.TryParse(deleteStepsOnStart.Value, out DeleteStepsOnStart))
                     {
                         DeleteStepsOnStart = true;
                     }
