@@ -19,8 +19,8 @@ namespace CrmToOnlineExecutable
         {
             try
             {
-                // Runs on the Tools instance that exists before this call; the assignment below then replaces
-                // it with one built from the freshly loaded configuration.
+                // Runs on the Tools instance that exists before this call; the assignment
+                // below then replaces it with one built from the freshly loaded configuration.
                 Tools.CreateDirectories();
                 _logInformation("Loading Configuration");
                 var config = new Config(_oldServiceLogin, _newServiceLogin);
